@@ -1,0 +1,12 @@
+namespace MelteNo.Core.Services;
+
+/// <summary>
+/// Tiers run from AllHours through HourOfWeek.
+/// </summary>
+public enum BaselineTier
+{
+    AllHours,
+    HourOfDay,
+    DayTypeHour,
+    HourOfWeek,
+}
