@@ -1,4 +1,4 @@
-namespace MelteNo.Core.Services;
+namespace MelteNo.Core;
 
 /// <summary>
 /// Tiers run from AllHours through HourOfWeek.

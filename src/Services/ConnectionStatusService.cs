@@ -94,11 +94,11 @@ public sealed class ConnectionStatusService
             .Select(adapter => new ConnectionAdapterDto(
                 Kind: adapter.Kind is AdapterKind.Wifi ? "wifi" : "ethernet",
                 Connected: adapter.Up,
-                SpeedMbps: adapter.Up && adapter.SpeedBitsPerSecond is > 0
+                LinkSpeedMbps: adapter.Up && adapter.SpeedBitsPerSecond is > 0
                     ? adapter.SpeedBitsPerSecond / 1_000_000
                     : null,
                 HasAddress: adapter.Up && adapter.HasAddress,
-                SelfAssigned: adapter.Up && adapter.SelfAssigned,
+                SelfAssignedAddress: adapter.Up && adapter.SelfAssigned,
                 HasGateway: adapter.Up && adapter.HasGateway,
                 DnsServers: adapter.Up ? adapter.DnsServers : 0,
                 Internet: !adapter.Up ? "disconnected" : InternetOf(internet, adapter.Name)))
@@ -135,14 +135,14 @@ public sealed class ConnectionStatusService
 
         return new ConnectionStatusDto(
             Available: true,
-            Unavailable: null,
+            Message: null,
             Adapters: connected,
             Wifi: connectedWifi,
-            Vpn: vpn,
-            Disconnects: disconnects,
-            DisconnectHistoryDays: DisconnectLookbackDays,
-            LastDisconnectAt: lastDisconnectAt,
-            At: now);
+            VpnConnected: vpn,
+            WifiDisconnects: disconnects,
+            WifiDisconnectLookbackDays: DisconnectLookbackDays,
+            LastWifiDisconnectAt: lastDisconnectAt,
+            CheckedAt: now);
     }
 
     /// <summary>

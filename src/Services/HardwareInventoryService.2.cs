@@ -100,7 +100,7 @@ public sealed class HardwareInventoryService(
 
         List<HardwareComponentDto> components =
         [
-            BuildCpu(os.CpuModel, os.LogicalProcessorCount, sensors, now)
+            BuildCpu(os.CpuModel, os.ProcessorCount, sensors, now)
         ];
 
         HardwareComponentDto? gpu = BuildGpu(sensors, now);

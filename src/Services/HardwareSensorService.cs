@@ -87,7 +87,7 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
                 var clockMhz = cpu.ClockMhz ?? NameplateClockMhz();
 
                 // The snapshot counts as available if any single sensor yielded data. Storage
-                // availability is reported separately through StorageAvailable and StorageMessage.
+                // availability is reported separately through StorageProviderAvailable and StorageProviderMessage.
                 var anyLiveLoad = cpu.LoadPercent.HasValue || clockMhz.HasValue || gpu is not null || storage.Disks.Count > 0;
                 return new HardwareSensorsDto(
                     Available: anyLiveLoad,
@@ -95,10 +95,10 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
                     CpuClockMhz: clockMhz,
                     CpuLoadPercent: cpu.LoadPercent,
                     Gpu: gpu,
-                    Disks: storage.Disks,
-                    StorageAvailable: storage.Available,
-                    StorageMessage: storage.Message,
-                    CapturedAt: _timeProvider.GetUtcNow());
+                    Storage: storage.Disks,
+                    StorageProviderAvailable: storage.Available,
+                    StorageProviderMessage: storage.Message,
+                    CollectedAt: _timeProvider.GetUtcNow());
             }
             catch (Exception ex)
             {

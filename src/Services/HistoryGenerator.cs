@@ -182,16 +182,16 @@ public static class HistoryGenerator
                     ?? (a.Metric == "process.memory" ? "Memory" : "Storage"),
                 ProcessName: a.ProcessName
                     ?? (a.Metric == "process.memory" ? key : null),
-                Expected: a.Expected,
-                Actual: a.Actual,
-                IncreasePercent: Math.Round((a.Actual - a.Expected) / Math.Max(a.Expected, floor) * 100),
+                ExpectedValue: a.Expected,
+                ActualValue: a.Actual,
+                DeviationPercent: Math.Round((a.Actual - a.Expected) / Math.Max(a.Expected, floor) * 100),
                 Severity: severity,
                 Status: resolvedAt is null ? AnomalyStatus.Active : AnomalyStatus.Resolved,
                 StartedAt: startedAt,
                 ResolvedAt: resolvedAt,
                 LastSeenAt: resolvedAt ?? endTime,
                 BaselineTier: tier,
-                Judged: true,
+                Synthetic: true,
                 ResolvedReason: end2));
         }
         return output;

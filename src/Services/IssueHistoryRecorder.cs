@@ -52,10 +52,11 @@ public sealed class IssueHistoryRecorder : IHostedService
         {
             try
             {
-                // waitForCurrent asks for a current sample rather than a possibly empty pre-start
-                // view, which would close every stored issue as ended.
+                // Not the cached view: before the monitor's first pass that waits for a current
+                // sample rather than a possibly empty pre-start view, which would close every
+                // stored issue as ended.
                 var issues = await _monitor
-                    .GetIssuesAsync(CancellationToken.None, waitForCurrent: true)
+                    .GetIssuesAsync(CancellationToken.None)
                     .ConfigureAwait(false);
                 _store.CloseIssuesNotIn(issues.Select(i => i.Issue.Id).ToHashSet(), startedAt);
             }

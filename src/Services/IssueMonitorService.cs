@@ -16,7 +16,7 @@ public sealed record DetectedIssue(
     string Category,
     string Severity,
     bool AutoFixable,
-    string WindowsSecurityPage,
+    string? WindowsSecurityPage,
     IReadOnlyDictionary<string, object> Params);
 
 public sealed record IssueTransition(
@@ -206,7 +206,7 @@ public sealed class IssueMonitorService(
             // only when its latest kept reading says it was available.
             var available = new HashSet<string> { "system" };
             if (_defender?.Available == true) available.Add("defender");
-            if (_detections?.SourceAvailable == true) available.Add("detections");
+            if (_detections?.Available == true) available.Add("detections");
             if (_tempBytes is not null) available.Add("temp");
 
             var transitions = Apply(found, now, available);

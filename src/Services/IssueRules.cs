@@ -35,8 +35,8 @@ public static class IssueRules
         if (detections is { Available: true, ActiveCount: > 0 })
         {
             issues.Add(new DetectedIssue("threats-active", "threatsActive", "security",
-                "critical", AllowIgnore: false, RecommendedActionId: "scan",
-                Parameters: Params(("count", detections.ActiveCount))));
+                "critical", AutoFixable: false, WindowsSecurityPage: "scan",
+                Params: Params(("count", detections.ActiveCount))));
         }
         var system = inputs.System;
         if (system is not null)
@@ -52,12 +52,12 @@ public static class IssueRules
             {
                 issues.Add(new DetectedIssue("memory-critical", "memoryCritical", "performance",
                     "critical", false,
-                    Parameters: Params(("percent", Math.Round(memoryPercent, 1)))));
+                    WindowsSecurityPage: null, Params: Params(("percent", Math.Round(memoryPercent, 1)))));
             }
             else if (memoryPercent > 80d)
             {
                 issues.Add(new DetectedIssue("memory-high", "memoryHigh", "performance", "warning",
-                    false, Parameters: Params(("percent", Math.Round(memoryPercent, 1)))));
+                    false, WindowsSecurityPage: null, Params: Params(("percent", Math.Round(memoryPercent, 1)))));
             }
             // Cloud-provider drives are skipped. Their reported sizes don't describe local free
             // space.
@@ -73,14 +73,14 @@ public static class IssueRules
                     // The drive name is part of the id so each full drive gets its own ignorable
                     // issue, not one shared entry.
                     issues.Add(new DetectedIssue($"disk-critical-{drive.Name}", "diskCritical",
-                        "storage", "critical", AllowIgnore: true,
-                        Parameters: Params(("free", Math.Round(freeGb, 1)), ("drive", drive.Name))));
+                        "storage", "critical", AutoFixable: true,
+                        WindowsSecurityPage: null, Params: Params(("free", Math.Round(freeGb, 1)), ("drive", drive.Name))));
                 }
                 else if (usedPercent > 80d)
                 {
                     issues.Add(new DetectedIssue($"disk-warning-{drive.Name}", "diskWarning",
-                        "storage", "warning", AllowIgnore: true,
-                        Parameters: Params(("percent", Math.Round(usedPercent, 1)), ("drive", drive.Name))));
+                        "storage", "warning", AutoFixable: true,
+                        WindowsSecurityPage: null, Params: Params(("percent", Math.Round(usedPercent, 1)), ("drive", drive.Name))));
                 }
             }
         }
@@ -88,8 +88,8 @@ public static class IssueRules
         if (inputs.TempBytes is { } tempBytes && tempBytes > 2L * 1024L * 1024L * 1024L)
         {
             issues.Add(new DetectedIssue("temp-large", "tempLarge", "storage", "warning",
-                AllowIgnore: true,
-                Parameters: Params(("gb", Math.Round(tempBytes / GiB, 1)))));
+                AutoFixable: true,
+                WindowsSecurityPage: null, Params: Params(("gb", Math.Round(tempBytes / GiB, 1)))));
         }
         var defender = inputs.Defender;
         // null-safe: before the posture is known, don't hold the Defender question back.
@@ -101,8 +101,8 @@ public static class IssueRules
             if (defender.Available && defender.RealTimeProtectionEnabled == false)
             {
                 issues.Add(new DetectedIssue("defender-rtp-off", "defenderRtpOff", "security",
-                    "critical", false, RecommendedActionId: "settings",
-                    Parameters: Params()));
+                    "critical", false, WindowsSecurityPage: "settings",
+                    Params: Params()));
             }
             else if (!defender.Available)
             {
@@ -116,7 +116,7 @@ public static class IssueRules
         {
             issues.Add(new DetectedIssue("cpu-sustained-high", "cpuSustained", "performance",
                 "warning", false,
-                Parameters: Params(
+                WindowsSecurityPage: null, Params: Params(
                     ("average", Math.Round(perf.CpuSustainedAveragePercent, 1)),
                     ("samples", perf.CpuSustainedSampleCount))));
         }

@@ -59,7 +59,7 @@ public sealed class MacHardwareSensors : IHardwareSensors
             load,
             null,
             [],
-            DriversStale: false,
+            StorageProviderAvailable: false,
             "Drive health is read with the hardware profile on macOS.",
             DateTimeOffset.UtcNow);
     }

@@ -37,8 +37,8 @@ public sealed partial class MacPowerStatusReader : IPowerStatusReader
         // Without an internal battery the machine is reported as not on battery and has no
         // percentage.
         return new PowerSourceDto(
-            Determined: true,
-            IsPortable: hasInternalBattery,
+            Available: true,
+            HasBattery: hasInternalBattery,
             OnBattery: hasInternalBattery ? onBattery : false,
             BatteryPercent: hasInternalBattery && percent.Success ? int.Parse(percent.Groups[1].Value) : null);
     }

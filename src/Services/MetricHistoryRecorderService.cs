@@ -198,8 +198,8 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
         var cutoff = _timeProvider.GetUtcNow() - RecentAnomalies;
         lock (_anomalyGate)
             return _recentAnomalies.Values
-                .Where(a => a.Status == AnomalyStatus.Open || a.LastSeenAt >= cutoff)
-                .OrderBy(a => a.Status != AnomalyStatus.Open)
+                .Where(a => a.Status == AnomalyStatus.Active || a.LastSeenAt >= cutoff)
+                .OrderBy(a => a.Status != AnomalyStatus.Active)
                 .ThenByDescending(a => a.StartedAt)
                 .ToList();
     }
@@ -213,7 +213,7 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
         // detector itself gets only the open intervals and those seen within RecentAnomalies.
         var stored = _store.ReadAnomalies(now - TimeSpan.FromDays(15));
         var recentFrom = now - RecentAnomalies;
-        var recent = stored.Where(a => a.Status == AnomalyStatus.Open || a.LastSeenAt >= recentFrom).ToList();
+        var recent = stored.Where(a => a.Status == AnomalyStatus.Active || a.LastSeenAt >= recentFrom).ToList();
 
         _detector.Restore(recent);
         var resolved = _detector.ResolveStale(now);

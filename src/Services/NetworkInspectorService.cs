@@ -171,16 +171,16 @@ public sealed class NetworkInspectorService
 
             yield return new NetworkConnectionDto(
                 Id: $"udp-mac-{i}",
-                Local: $"{socket.LocalAddress}:{socket.LocalPort}",
-                Remote: "*:*",
+                LocalAddress: $"{socket.LocalAddress}:{socket.LocalPort}",
+                RemoteAddress: "*:*",
                 RemoteHost: null,
                 Scope: "none",
                 Protocol: "UDP",
-                State: "LISTENING",
+                Status: "LISTENING",
                 Process: process,
                 Pid: socket.Pid,
-                TrafficLevel: listeningLevel,
-                TrafficReason: listeningReason);
+                RiskLevel: listeningLevel,
+                RiskReason: listeningReason);
         }
     }
 
@@ -282,16 +282,16 @@ public sealed class NetworkInspectorService
 
                 yield return new NetworkConnectionDto(
                     Id: $"udp-{family}-{i}",
-                    Local: $"{address}:{port}",
-                    Remote: "*:*",
+                    LocalAddress: $"{address}:{port}",
+                    RemoteAddress: "*:*",
                     RemoteHost: null,
                     Scope: "none",
                     Protocol: "UDP",
-                    State: "LISTENING",
+                    Status: "LISTENING",
                     Process: process,
                     Pid: pid,
-                    TrafficLevel: listeningLevel,
-                    TrafficReason: listeningReason);
+                    RiskLevel: listeningLevel,
+                    RiskReason: listeningReason);
             }
         }
         finally
@@ -334,17 +334,17 @@ public sealed class NetworkInspectorService
 
         return new NetworkConnectionDto(
             Id: id,
-            Local: $"{localString}:{localPort}",
-            Remote: $"{remoteString}:{remotePort}",
+            LocalAddress: $"{localString}:{localPort}",
+            RemoteAddress: $"{remoteString}:{remotePort}",
             RemoteHost: remoteHost,
             Scope: scope,
             Protocol: "TCP",
-            State: status,
+            Status: status,
             Process: processName,
             Pid: pid,
-            TrafficLevel: level,
-            TrafficReason: reason,
-            GeoCountry: country
+            RiskLevel: level,
+            RiskReason: reason,
+            Country: country
         );
     }
 

@@ -1,6 +1,3 @@
-using MelteNo.Core.Services.Anomalies;
-using MelteNo.Core.Services.Issues;
-
 namespace MelteNo.Core.Services;
 
 /// <summary>
@@ -102,7 +99,7 @@ public sealed class NotificationCenter
     public void OnAnomaly(AnomalyRecord? previous, AnomalyRecord current)
     {
         // Only a high-severity alert is worth interrupting anyone about.
-        if (current.Status != AnomalyStatus.Alert || current.Severity != AnomalySeverity.High)
+        if (current.Status != AnomalyStatus.Active || current.Severity != AnomalySeverity.High)
         {
             return;
         }

@@ -141,10 +141,10 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
         }
 
         return new PerformanceHistoryDto(
-            HasData: points.Length > 0,
-            SamplingIntervalSeconds: (int)Interval.TotalSeconds,
-            BufferedSeconds: ChartHistorySize * (int)Interval.TotalSeconds,
-            TimestampsUnixMs: points.Select(p => p.TimestampMs).ToArray(),
+            Available: points.Length > 0,
+            IntervalSeconds: (int)Interval.TotalSeconds,
+            WindowSeconds: ChartHistorySize * (int)Interval.TotalSeconds,
+            Timestamps: points.Select(p => p.TimestampMs).ToArray(),
             CpuPercent: points.Select(p => p.CpuPercent).ToArray(),
             MemoryPercent: points.Select(p => p.MemoryPercent).ToArray(),
             DownloadMbps: points.Select(p => p.DownMbps).ToArray(),
@@ -309,24 +309,24 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
                 }
 
                 _latest = new PerformanceSampleDto(
-                    DataAvailable: true,
+                    Available: true,
                     DownloadMbps: _downloadMbps,
                     UploadMbps: _uploadMbps,
                     LatencyMs: latency,
                     PacketsInPerSec: _packetsInPerSec,
                     PacketsOutPerSec: _packetsOutPerSec,
-                    CpuDataAvailable: cpuAvailable,
+                    CpuAvailable: cpuAvailable,
                     CpuUsagePercent: cpuUsage,
-                    CpuAveragePercent: avgCpu,
+                    CpuHistory: avgCpu,
                     CpuSustainedHighUsage: cpuPressure.IsSustainedHighUsage,
-                    CpuLongWindowAveragePercent: cpuPressure.AverageUsagePercent,
-                    CpuLongWindowSampleCount: cpuPressure.SampleCount,
+                    CpuSustainedAveragePercent: cpuPressure.AverageUsagePercent,
+                    CpuSustainedSampleCount: cpuPressure.SampleCount,
                     MemoryUsedPercent: memoryUsedPercent ?? 0,
-                    MemoryHistoryPercent: _memoryHistory.ToArray(),
-                    DownloadHistoryMbps: _downHistory.ToArray(),
-                    UploadHistoryMbps: _upHistory.ToArray(),
+                    MemoryHistory: _memoryHistory.ToArray(),
+                    DownloadHistory: _downHistory.ToArray(),
+                    UploadHistory: _upHistory.ToArray(),
                     Disks: _disks,
-                    SampledAt: now);
+                    CollectedAt: now);
             }
         }
         finally

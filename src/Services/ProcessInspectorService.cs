@@ -264,20 +264,20 @@ public sealed class ProcessInspectorService
             entry.Name,
             entry.WorkingSetBytes,
             cpuPercent,
-            ImagePath: imagePath,
-            Owner: owner,
+            Path: imagePath,
+            User: owner,
             StartTime: entry.StartTime,
-            FileDescription: fileDescription,
-            CompanyName: companyName,
-            ProductName: productName,
-            SignatureValid: signatureValid,
-            SignerSubject: signerSubject,
+            Description: fileDescription,
+            Publisher: companyName,
+            Product: productName,
+            Signed: signatureValid,
+            Signer: signerSubject,
             SessionId: entry.SessionId,
             CatalogId: match?.Entry.Id,
-            Vendor: match?.Entry.Name,
-            SystemComponent: match?.Entry.System,
+            CatalogName: match?.Entry.Name,
+            IsWindows: match?.Entry.System,
             Verified: match?.Verified,
-            HostedServices: hostedServices.Count == 0 ? null : hostedServices
+            Services: hostedServices.Count == 0 ? null : hostedServices
         );
     }
 

@@ -8,8 +8,3 @@ public sealed record AppCrashEvent(string AppName, bool IsHang, DateTimeOffset A
 public sealed record AppCrashReadResult(
     IReadOnlyList<AppCrashEvent> Events,
     string? Error = null);
-
-public interface IAppCrashReader
-{
-    AppCrashReadResult Read(DateTimeOffset since);
-}

@@ -84,8 +84,8 @@ public sealed class ReportSummaryService
             var summary = new ReportSummaryDto(
                 Period: period,
                 From: from,
-                To: now,
-                HasData: true,
+                Until: now,
+                HistoryAvailable: true,
                 Message: null,
                 Coverage: new ReportCoverageDto(coverage.FirstMonitoredAt, Math.Min(coveredMinutes, periodMinutes),
                     periodMinutes),
@@ -117,8 +117,8 @@ public sealed class ReportSummaryService
         => new(
             Period: period,
             From: from,
-            To: now,
-            HasData: false,
+            Until: now,
+            HistoryAvailable: false,
             Message: message,
             Coverage: new ReportCoverageDto(null, 0, periodMinutes),
             Cpu: null, Memory: null, Download: null, Upload: null, Latency: null,
@@ -285,16 +285,16 @@ public sealed class ReportSummaryService
             PeakMemory: g.Max(s => s.PeakMemoryMb))).ToArray();
         ReportHogDto Row(ProgramLoad p, Dictionary<string, int> top) => new(
             Name: p.Name,
-            CpuOverPeriod: Math.Round(p.CpuOverPeriod, 1),
-            PeakCpu: Math.Round(p.PeakCpu, 1),
-            AverageMemory: Math.Round(p.AverageMemory, 0),
-            PeakMemory: Math.Round(p.PeakMemory, 0),
-            TopInTheMeasurements: Math.Round(
+            AverageCpuPercent: Math.Round(p.CpuOverPeriod, 1),
+            PeakCpuPercent: Math.Round(p.PeakCpu, 1),
+            AverageMemoryMb: Math.Round(p.AverageMemory, 0),
+            PeakMemoryMb: Math.Round(p.PeakMemory, 0),
+            TopShare: Math.Round(
                 (top.TryGetValue(p.Name, out var n) ? n : 0) / (double)slotCount, 3));
         return new ReportHogsDto(slotCount, (int)MetricHistoryStore.ProcessRetention.TotalDays,
-            TopByCpu: programs.OrderByDescending(p => p.CpuOverPeriod).Take(TopPrograms)
+            ByCpu: programs.OrderByDescending(p => p.CpuOverPeriod).Take(TopPrograms)
                 .Select(p => Row(p, topByCpu)).ToArray(),
-            TopByMemory: programs.OrderByDescending(p => p.MemoryOverPeriod).Take(TopPrograms)
+            ByMemory: programs.OrderByDescending(p => p.MemoryOverPeriod).Take(TopPrograms)
                 .Select(p => Row(p, topByMemory)).ToArray());
     }
 

@@ -44,7 +44,7 @@ public static class TelemetrySummaryBuilder
         {
             ["memory_usage_percent"] = Math.Round(memoryUsage, 1),
             ["process_count"] = snapshot.ProcessCount,
-            ["uptime_seconds"] = system.UptimeSeconds,
+            ["uptime_seconds"] = system.SystemUptimeSeconds,
             ["defender_available"] = snapshot.Defender.Available,
             ["defender_real_time"] = snapshot.Defender.RealTimeProtectionEnabled,
             ["security_posture"] = BuildSecurityPosture(snapshot.Posture),

@@ -168,8 +168,9 @@ public sealed class TrendDetector
                 StartedAt: verdict.StartedAt,
                 ResolvedAt: null,
                 LastSeenAt: now,
-                Tier: BaselineTier.AllHours,
-                Synthetic: Synthetic);
+                BaselineTier: BaselineTier.AllHours,
+                Synthetic: Synthetic,
+                ResolvedReason: null);
             _open[(metric, key)] = record;
             changed.Add(record);
             return;

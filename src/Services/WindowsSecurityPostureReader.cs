@@ -43,9 +43,9 @@ internal static class WindowsSecurityPostureReader
             // Every field gets an empty or null value here rather than a partial result, so
             // SecurityCenterAvailable false always comes with no product or firewall data.
             return new RawSecurityPosture(
-                SecurityCenterAvailable: false,
+                Available: false,
                 AntivirusProducts: Array.Empty<RawSecurityProduct>(),
-                AntispywareProducts: Array.Empty<RawSecurityProduct>(),
+                AntiSpywareProducts: Array.Empty<RawSecurityProduct>(),
                 Defender: new RawDefenderPosture(false, null, null),
                 Firewall: new RawFirewallPosture(null, null, null),
                 Error: exception.Message);
@@ -56,9 +56,9 @@ internal static class WindowsSecurityPostureReader
         var firewall = ReadFirewall();
 
         return new RawSecurityPosture(
-            SecurityCenterAvailable: true,
+            Available: true,
             AntivirusProducts: antivirus,
-            AntispywareProducts: antispyware,
+            AntiSpywareProducts: antispyware,
             Defender: defender,
             Firewall: firewall,
             Error: null);
@@ -204,9 +204,9 @@ internal static class WindowsSecurityPostureReader
 
             // The domain profile result goes into FirewallEnabled, not a separate domain field.
             return new RawFirewallPosture(
-                FirewallEnabled: ProfileEnabled(type, firewall, FwProfileDomain),
-                FirewallPrivateEnabled: ProfileEnabled(type, firewall, FwProfilePrivate),
-                FirewallPublicEnabled: ProfileEnabled(type, firewall, FwProfilePublic));
+                Domain: ProfileEnabled(type, firewall, FwProfileDomain),
+                Private: ProfileEnabled(type, firewall, FwProfilePrivate),
+                Public: ProfileEnabled(type, firewall, FwProfilePublic));
         }
         catch
         {

@@ -104,11 +104,11 @@ public sealed class WindowsUpdateStatusService
                     $"0x{(uint)entry.HResult:X8}",
                     succeeded.Any(done => done.Title == entry.Title && done.Date > entry.Date)))
                 .ToList(),
-            RestartRequired: _sources.RestartPending(),
+            RestartPending: _sources.RestartPending(),
             PausedUntil: PausedUntil(now),
             ServiceDisabled: _sources.ServiceDisabled(),
             CheckedAt: now,
-            UpgradeReadiness: UpgradeVerdicts());
+            UpgradeVerdicts: UpgradeVerdicts());
     }
 
     /// <summary>

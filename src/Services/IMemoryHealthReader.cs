@@ -1,0 +1,6 @@
+namespace MelteNo.Core.Services;
+
+public interface IMemoryHealthReader
+{
+    MemoryHealthReadResult ReadMemoryHealth();
+}
