@@ -24,7 +24,11 @@ public static class PlatformServices
             return;
         }
 
+#if STAND_IN_PLATFORM
+        StandInPlatform.Add(services);
+#else
         throw new PlatformNotSupportedException("The agent runs on Windows and macOS.");
+#endif
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
