@@ -191,6 +191,9 @@ var cpuPerformanceWarningSampleCount = ParseTuningInt(
     15, 5, 20,
     "--cpu-performance-warning-samples",
     "SENTINEL_CPU_PERFORMANCE_WARNING_SAMPLES");
+// The latency probe pings 1.1.1.1; a development or test machine points it at one of its own
+// addresses.
+var latencyProbeHost = GetArg(args, "--latency-probe-host") ?? Environment.GetEnvironmentVariable("SENTINEL_LATENCY_PROBE_HOST") ?? "1.1.1.1";
 
 var builder = WebApplication.CreateSlimBuilder(args);
 // Binding only to the IPv4 loopback address keeps the API off other network interfaces. The port
@@ -213,7 +216,7 @@ builder.Services.AddSingleton<ProcessCatalog>(_ => ProcessCatalog.Default);
 builder.Services.AddSingleton<ProcessInspectorService>(sp => new ProcessInspectorService(
     processList: sp.GetRequiredService<ISystemProcessList>(),
     catalog: sp.GetRequiredService<ProcessCatalog>(),
-    serviceHostMap: sp.GetRequiredService<IServiceHostMap>()));
+    services: sp.GetRequiredService<IServiceHostMap>()));
 builder.Services.AddSingleton(new CpuPerformanceOptions
 {
     WarningUsagePercent = cpuPerformanceWarningPercent,
@@ -235,19 +238,19 @@ builder.Services.AddSingleton<MetricHistoryRecorderService>(sp => new MetricHist
     sp.GetRequiredService<MetricMinuteAggregator>(),
     sp.GetRequiredService<MetricHistoryStore>(),
     // T-085: drive-coverage supplier — the fixed disks, cloud-only volumes excluded.
-    driveCapacity: () => sp.GetRequiredService<SystemInfoService>().GetFixedDrivesCached()
+    readVolumes: () => sp.GetRequiredService<SystemInfoService>().GetFixedDrivesCached()
         .Where(d => d.CloudProvider is null)
         .Select(d => (SystemInfoService.VolumeKey(d.Name), d.AvailableBytes / 1.0e9))
         .ToList(),
-    systemVolumeFreeBytes: () => sp.GetRequiredService<SystemSnapshotService>().GetTempBytes(),
-    processSamples: () => sp.GetRequiredService<ProcessHistorySamplerService>().GetSummary()));
+    readTempBytes: () => sp.GetRequiredService<SystemSnapshotService>().GetTempBytes(),
+    readProcesses: () => sp.GetRequiredService<ProcessHistorySamplerService>().GetSummary()));
 // Resolving the registered singleton makes the hosted service the same instance that endpoints and
 // AnomalyChanged subscribers use. A plain AddHostedService<T> would create a second, separate
 // instance.
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MetricHistoryRecorderService>());
 
 builder.Services.AddSingleton<PerformanceSamplerService>(sp =>
-    new PerformanceSamplerService(sp.GetRequiredService<CpuPerformanceOptions>(), sampleSink: sp.GetRequiredService<IMetricSampleSink>()));
+    new PerformanceSamplerService(sp.GetRequiredService<CpuPerformanceOptions>(), metricSink: sp.GetRequiredService<IMetricSampleSink>(), latencyProbeHost: latencyProbeHost));
 // Same pattern: the background loop and the /system/performance/history endpoint share one sampler
 // and its buffer.
 builder.Services.AddHostedService(sp => sp.GetRequiredService<PerformanceSamplerService>());
@@ -275,19 +278,19 @@ builder.Services.AddSingleton(sp => new SystemSnapshotService(
     sp.GetRequiredService<DefenderService>(),
     sp.GetRequiredService<ProcessInspectorService>(),
     sp.GetRequiredService<PerformanceSamplerService>(),
-    security: sp.GetRequiredService<SecurityPostureService>(),
-    threatDetection: sp.GetRequiredService<ThreatDetectionService>(),
+    posture: sp.GetRequiredService<SecurityPostureService>(),
+    detections: sp.GetRequiredService<ThreatDetectionService>(),
     impactOf: sp.GetRequiredService<StartupImpactService>().ImpactOf));
 // Both interfaces map to the snapshot singleton, so a security refresh clears the cache that
 // /system/snapshot actually reads.
 builder.Services.AddSingleton<ISnapshotCacheInvalidation>(sp => sp.GetRequiredService<SystemSnapshotService>());
 builder.Services.AddSingleton(sp => new IssueMonitorService(
-    getInfo: () => sp.GetRequiredService<SystemInfoService>().GetIssueInfo(),
-    getLatest: () => sp.GetRequiredService<PerformanceSamplerService>().GetLatest(),
-    getDefender: ct => sp.GetRequiredService<DefenderService>().GetStatusAsync(ct),
-    getDetections: ct => sp.GetRequiredService<ThreatDetectionService>().GetAsync(ct),
-    systemVolumeFreeBytes: () => sp.GetRequiredService<SystemSnapshotService>().GetTempBytes(),
-    getSecurity: ct => sp.GetRequiredService<SecurityPostureService>().GetAsync(ct)));
+    readSystem: () => sp.GetRequiredService<SystemInfoService>().GetIssueInfo(),
+    readPerformance: () => sp.GetRequiredService<PerformanceSamplerService>().GetLatest(),
+    readDefender: ct => sp.GetRequiredService<DefenderService>().GetStatusAsync(ct),
+    readDetections: ct => sp.GetRequiredService<ThreatDetectionService>().GetAsync(ct),
+    readTempBytes: () => sp.GetRequiredService<SystemSnapshotService>().GetTempBytes(),
+    readPosture: ct => sp.GetRequiredService<SecurityPostureService>().GetAsync(ct)));
 builder.Services.AddHostedService(sp => sp.GetRequiredService<IssueMonitorService>());
 builder.Services.AddSingleton(sp => new IssueHistoryRecorder(
     sp.GetRequiredService<MetricHistoryStore>(),
@@ -301,7 +304,7 @@ builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.M
 
 builder.Services.AddSingleton(sp => new ReportSummaryService(
     sp.GetRequiredService<MetricHistoryStore>(),
-    lastStorage: sp.GetRequiredService<LastStorageScanStore>()));
+    lastScans: sp.GetRequiredService<LastStorageScanStore>()));
 // T-029: deduped alert records, fed by the issue transition handler and the anomaly handler
 // wired after the app builds.
 builder.Services.AddSingleton<NotificationCenter>(_ => new NotificationCenter());
@@ -338,7 +341,7 @@ builder.Services.AddSingleton(sp => new AiRelayService(
         DefaultRequestHeaders = { ExpectContinue = false },
     },
     baseUrl: apiUrl,
-    getIdentity: sp.GetRequiredService<DeviceIdentityStore>().Load));
+    loadIdentity: sp.GetRequiredService<DeviceIdentityStore>().Load));
 builder.Services.AddSingleton(new CheckInOptions { Interval = TimeSpan.FromSeconds(checkInIntervalSeconds) });
 builder.Services.AddSingleton<EnrollmentService>();
 builder.Services.AddHostedService<CheckInHostedService>();
@@ -590,10 +593,10 @@ static Dictionary<string, string> LoadSharedBuildConfig()
     // fall back to RequireBuildSetting or their defaults.
     var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     var path = Path.Combine(AppContext.BaseDirectory, "build-config.json");
-    if (!File.Exists(path)) return result;
+    if (!System.IO.File.Exists(path)) return result;
     try
     {
-        using var document = JsonDocument.Parse(File.ReadAllText(path));
+        using var document = JsonDocument.Parse(System.IO.File.ReadAllText(path));
         foreach (var property in document.RootElement.EnumerateObject())
             if (property.Value.ValueKind == JsonValueKind.String) result[property.Name] = property.Value.GetString()!;
     }
