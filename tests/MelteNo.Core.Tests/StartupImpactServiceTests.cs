@@ -37,7 +37,9 @@ public sealed class StartupImpactServiceTests
     [Fact]
     public void Items_launched_at_boot_get_levels_from_cpu_time_and_io()
     {
-        var service = Measured(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "startup-impact.json"));
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "startup-impact.json");
+        var service = Measured(path);
+        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
 
         var heavy = service.ImpactOf(Heavy)!;
         Assert.Equal(("high", 1200L, 200L), (heavy.Level, heavy.CpuMilliseconds, heavy.IoBytes));
