@@ -109,6 +109,25 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
         }
     }
 
+    /// <summary>
+    /// The CPU tile alone: the same cached reading and nameplate fallback as <see cref="GetSensors"/>,
+    /// without touching the GPU counters or the storage provider.
+    /// </summary>
+    public CpuSensorsDto GetCpuSensors()
+    {
+        try
+        {
+            var cpu = ReadCpuCached();
+            var clockMhz = cpu.ClockMhz ?? NameplateClockMhz();
+            return new CpuSensorsDto(cpu.LoadPercent.HasValue || clockMhz.HasValue, clockMhz, cpu.LoadPercent, _timeProvider.GetUtcNow());
+        }
+        catch
+        {
+            // As in GetSensors, a failed read is an unavailable tile rather than an error.
+            return new CpuSensorsDto(false, null, null, _timeProvider.GetUtcNow());
+        }
+    }
+
     private void EnsureCpuInitialized()
     {
         if (_cpuInitialized)
