@@ -17,7 +17,7 @@ public sealed class MacSystemProcessList : ISystemProcessList
     private const int ProcPidTbsdInfo = 3;
     private const int ProcBsdInfoSize = 136;
     private const int RusageInfoV2 = 2;
-    private const int RusageInfoV2Size = 192;
+    private const int RusageInfoV2Size = 160;
 
     [DllImport("libproc.dylib", EntryPoint = "proc_listallpids")]
     private static extern int proc_listallpids(int[]? buffer, int bufferSize);
@@ -61,7 +61,7 @@ public sealed class MacSystemProcessList : ISystemProcessList
     /// <summary>
     /// proc_bsdinfo: uid at 20, the 16-byte comm at 48, the 32-byte name at 64, start seconds and
     /// microseconds at 120 and 128. rusage_info_v2: user and system time at 16 and 24, resident
-    /// size at 72, disk bytes read and written at 160 and 168.
+    /// size at 64, disk bytes read and written at 144 and 152.
     /// </summary>
     internal static SystemProcessEntry Parse(int pid, byte[] bsd, byte[] usage, double nanosecondsPerUnit)
     {
@@ -71,8 +71,8 @@ public sealed class MacSystemProcessList : ISystemProcessList
         var startSeconds = (long)BinaryPrimitives.ReadUInt64LittleEndian(bsd.AsSpan(120));
         var startMicros = (long)BinaryPrimitives.ReadUInt64LittleEndian(bsd.AsSpan(128));
         var cpuUnits = BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(16)) + BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(24));
-        var resident = (long)BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(72));
-        var ioBytes = (long)(BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(160)) + BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(168)));
+        var resident = (long)BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(64));
+        var ioBytes = (long)(BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(144)) + BinaryPrimitives.ReadUInt64LittleEndian(usage.AsSpan(152)));
         DateTimeOffset? started = startSeconds > 0
             ? DateTimeOffset.FromUnixTimeSeconds(startSeconds).AddTicks(startMicros * 10)
             : null;
