@@ -125,7 +125,7 @@ internal static class WindowsThreatDetectionReader
     private static int? ToNullableInt(object? value)
         => value is null ? null : Convert.ToInt32(value);
 
-    private static DateTimeOffset? ToDateTime(object? value)
+    internal static DateTimeOffset? ToDateTime(object? value)
     {
         var raw = value?.ToString();
         if (string.IsNullOrWhiteSpace(raw))
