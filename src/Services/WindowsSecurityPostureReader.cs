@@ -41,7 +41,7 @@ internal static class WindowsSecurityPostureReader
         catch (Exception exception)
         {
             // Every field gets an empty or null value here rather than a partial result, so
-            // SecurityCenterAvailable false always comes with no product or firewall data.
+            // Available false always comes with no product or firewall data.
             return new RawSecurityPosture(
                 Available: false,
                 AntivirusProducts: Array.Empty<RawSecurityProduct>(),
@@ -202,7 +202,6 @@ internal static class WindowsSecurityPostureReader
                 return new RawFirewallPosture(null, null, null);
             }
 
-            // The domain profile result goes into FirewallEnabled, not a separate domain field.
             return new RawFirewallPosture(
                 Domain: ProfileEnabled(type, firewall, FwProfileDomain),
                 Private: ProfileEnabled(type, firewall, FwProfilePrivate),
