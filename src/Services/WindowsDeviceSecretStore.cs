@@ -1,0 +1,28 @@
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+
+namespace MelteNo.Core.Services;
+
+/// <summary>
+/// The device credential in a file under the user's local profile, encrypted with DPAPI for the
+/// current user, so another account on the machine cannot read it.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class WindowsDeviceSecretStore : IDeviceSecretStore
+{
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "365 IT Guard", "device-identity.bin");
+
+    public byte[]? Read() => File.Exists(FilePath)
+        ? ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser)
+        : null;
+
+    public void Write(byte[] secret)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllBytes(FilePath, ProtectedData.Protect(secret, null, DataProtectionScope.CurrentUser));
+    }
+
+    public void Delete() => File.Delete(FilePath);
+}
