@@ -343,7 +343,14 @@ builder.Services.AddSingleton(sp => new AiRelayService(
     baseUrl: apiUrl,
     loadIdentity: sp.GetRequiredService<DeviceIdentityStore>().Load));
 builder.Services.AddSingleton(new CheckInOptions { Interval = TimeSpan.FromSeconds(checkInIntervalSeconds) });
-builder.Services.AddSingleton<EnrollmentService>();
+// Check-ins carry the snapshot's summary; the suppliers resolve on first use, like the recorder's.
+builder.Services.AddSingleton(sp => new EnrollmentService(
+    sp.GetRequiredService<SentinelApiClient>(),
+    sp.GetRequiredService<DeviceIdentityStore>(),
+    sp.GetRequiredService<MachineIdentityService>(),
+    snapshot: ct => sp.GetRequiredService<SystemSnapshotService>().GetAsync(ct),
+    processHistory: () => sp.GetRequiredService<ProcessHistorySamplerService>().GetHistory(),
+    connections: ct => sp.GetRequiredService<NetworkInspectorService>().GetConnectionsAsync(ct)));
 builder.Services.AddHostedService<CheckInHostedService>();
 
 var app = builder.Build();

@@ -24,6 +24,7 @@ internal static class StandInPlatform
         services.AddSingleton<IHardwareProfile, StandInHardwareProfile>();
         services.AddSingleton<IOptimizationRegistry, NoOptimizationRegistry>();
         services.AddSingleton<IPowerStatusReader, StandInPowerStatusReader>();
+        services.AddSingleton<IDeviceSecretStore, StandInSecretStore>();
         services.AddSingleton(_ => new ConnectionStatusService(new NetworkInterfaceSources()));
         services.AddSingleton(_ => new DeviceSecurityService(new UnavailableDeviceSecuritySources()));
         services.AddSingleton(_ => new WindowsUpdateStatusService(new UnavailableWindowsUpdateSources()));
