@@ -178,6 +178,32 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
     // Internal hook for tests: whether the lazy one-time platform prime has completed.
     internal bool HasPrimed => _primed;
 
+    private void TryInitCpuCounter()
+    {
+        if (!OperatingSystem.IsWindows())
+            return;
+
+        // "Processor Information" is the modern category; "Processor" is the classic fallback on
+        // systems where the former is missing or its counters are corrupt.
+        foreach (var category in new[] { "Processor Information", "Processor" })
+        {
+            try
+            {
+                var counter = new PerformanceCounter(category, "% Processor Time", "_Total", readOnly: true);
+                // The first NextValue on a rate counter always returns 0; priming it here makes
+                // the first real read return a rate.
+                counter.NextValue();
+                _cpuCounter = counter;
+                _cpuCounterReady = true;
+                return;
+            }
+            catch
+            {
+                // try the next category; if none works CPU stays not-available
+            }
+        }
+    }
+
     private void TryInitDiskCounters()
     {
         if (!OperatingSystem.IsWindows())
