@@ -197,9 +197,9 @@ public sealed class IssueMonitorService(
             }
 
             // hasTempCleanup becomes true after the first successful temp read, and stays true for
-            // the rest of the session.
+            // the rest of the session. The rules get the kept reading, not the walk itself.
             var found = TriageService.DeriveWatchIssues(_readSystem(), _readPerformance(),
-                _defender, _detections, readTempBytes: _readTempBytes, now: now,
+                _defender, _detections, readTempBytes: () => _tempBytes ?? 0, now: now,
                 hasTempCleanup: _tempBytes is not null, posture: _posture);
 
             // The system source is always treated as having reported. Every other source counts

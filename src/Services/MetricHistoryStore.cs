@@ -137,7 +137,12 @@ public sealed class MetricHistoryStore : IDisposable
 
             // every failure path below either returns false or sets a path aside and loops, so
             // at most one retry can ever happen
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            try { Directory.CreateDirectory(Path.GetDirectoryName(_path)!); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                UnavailableReason = $"The history folder could not be created: {ex.Message}";
+                return false;
+            }
             // Two attempts: the original file, then at most one fresh file after the original was
             // set aside.
             for (var attempt = 0; attempt < 2; attempt++)

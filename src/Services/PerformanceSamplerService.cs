@@ -582,6 +582,8 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
             // Zero total means no reading, so the result is null rather than a divide by zero.
             return total == 0 ? null : Math.Round((total - available) * 100d / total);
         }
+        if (!OperatingSystem.IsWindows())
+            return null;
         // The Win32 call needs dwLength set to the struct size, or it fails.
         var status = new MemoryStatusEx { dwLength = (uint)Marshal.SizeOf<MemoryStatusEx>() };
         return GlobalMemoryStatusEx(ref status) ? status.dwMemoryLoad : null;
