@@ -178,6 +178,32 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
     // Internal hook for tests: whether the lazy one-time platform prime has completed.
     internal bool HasPrimed => _primed;
 
+    private void TryInitCpuCounter()
+    {
+        if (!OperatingSystem.IsWindows())
+            return;
+
+        // "Processor Information" is the modern category; "Processor" is the classic fallback on
+        // systems where the former is missing or its counters are corrupt.
+        foreach (var category in new[] { "Processor Information", "Processor" })
+        {
+            try
+            {
+                var counter = new PerformanceCounter(category, "% Processor Time", "_Total", readOnly: true);
+                // The first NextValue on a rate counter always returns 0; priming it here makes
+                // the first real read return a rate.
+                counter.NextValue();
+                _cpuCounter = counter;
+                _cpuCounterReady = true;
+                return;
+            }
+            catch
+            {
+                // try the next category; if none works CPU stays not-available
+            }
+        }
+    }
+
     private void TryInitDiskCounters()
     {
         if (!OperatingSystem.IsWindows())
@@ -556,6 +582,8 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
             // Zero total means no reading, so the result is null rather than a divide by zero.
             return total == 0 ? null : Math.Round((total - available) * 100d / total);
         }
+        if (!OperatingSystem.IsWindows())
+            return null;
         // The Win32 call needs dwLength set to the struct size, or it fails.
         var status = new MemoryStatusEx { dwLength = (uint)Marshal.SizeOf<MemoryStatusEx>() };
         return GlobalMemoryStatusEx(ref status) ? status.dwMemoryLoad : null;
