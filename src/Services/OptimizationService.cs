@@ -14,6 +14,7 @@ public sealed partial class OptimizationService(
     IOptimizationProcessRunner processes,
     IOptimizationRegistry registry,
     IMaintenanceSignalsInvalidation signals,
+    DefenderFullScan defenderScan,
     ISnapshotCacheInvalidation? snapshot = null)
 {
     public const string ClearTempFilesId = "clear-temp-files";
@@ -25,6 +26,8 @@ public sealed partial class OptimizationService(
     public const string SetPowerPlanId = "set-power-plan";
     public const string WingetUpgradeId = "winget-upgrade";
     public const string EndNotRespondingProcessId = "end-not-responding-process";
+    // The id the issue rules name as the recommended page of a threat or an unreadable Defender.
+    public const string ScanId = "scan";
 
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     // A disabled item's Run value is kept here, kind and all, until it is re-enabled.
@@ -76,6 +79,7 @@ public sealed partial class OptimizationService(
             [new("packageId", "string", true, "The winget package id.")]),
         new(EndNotRespondingProcessId, "End a not-responding program", "Ends a program whose window has stopped responding.", "performance", false,
             [new("processId", "int", true, "The process id."), new("processName", "string", true, "The process name, to confirm the id still names it.")]),
+        new(ScanId, "Run a full scan", "Starts a Microsoft Defender full scan; it runs on in the background.", "security", false, []),
     ];
 
     public async Task<ActionResultDto> ExecuteAsync(string actionId, Dictionary<string, string>? parameters, CancellationToken cancellationToken)
@@ -107,6 +111,7 @@ public sealed partial class OptimizationService(
             EnableStartupItemId => Task.FromResult(EnableStartupItem(Param("name")!)),
             SetPowerPlanId => SetPowerPlanAsync(Guid.Parse(Param("schemeGuid")!), cancellationToken),
             WingetUpgradeId => WingetUpgradeAsync(Param("packageId")!, cancellationToken),
+            ScanId => defenderScan.StartAsync(cancellationToken),
             _ => Task.FromResult(EndNotRespondingProcess(int.Parse(Param("processId")!), Param("processName")!)),
         });
     }
