@@ -422,8 +422,8 @@ group.MapGet("/reports/summary", (string period, ReportSummaryService reports) =
         : Results.BadRequest(new { error = "period must be 24h or 7d." }));
 group.MapGet("/anomalies", (MetricHistoryRecorderService history) => Json(AnomalyLogDto.From(history, DateTimeOffset.UtcNow)));
 // Active issues. ?cached=1 reads the monitor's snapshot without forcing a scan.
-group.MapGet("/issues", async (IssueMonitorService issues, bool? cached, CancellationToken ct) =>
-    Json((await issues.GetIssuesAsync(ct, cached ?? false)).Select(a => new
+group.MapGet("/issues", async (IssueMonitorService issues, string? cached, CancellationToken ct) =>
+    Json((await issues.GetIssuesAsync(ct, cached is "1" || string.Equals(cached, "true", StringComparison.OrdinalIgnoreCase))).Select(a => new
     {
         id = a.Issue.Id, kind = a.Issue.Kind, category = a.Issue.Category, severity = a.Issue.Severity,
         autoFixable = a.Issue.AutoFixable,

@@ -208,10 +208,10 @@ public sealed class SystemInfoService
                 dwLength = (uint)Marshal.SizeOf<MemoryStatusEx>(),
             };
 
-            if (!GlobalMemoryStatusEx(ref status))
+            if (!OperatingSystem.IsWindows() || !GlobalMemoryStatusEx(ref status))
             {
-                // On failure both values are 0 rather than an exception, so callers see zero
-                // memory, not an error.
+                // On failure, or on a system with neither call, both values are 0 rather than an
+                // exception, so callers see zero memory, not an error.
                 return new MemorySnapshot(0, 0);
             }
 
