@@ -1,5 +1,4 @@
 using System.Management;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
 namespace MelteNo.Core.Services;
@@ -19,21 +18,6 @@ public sealed class WindowsBatteryHealthSources : IBatteryHealthSources
     private const byte NoSystemBattery = 128;
     private const byte Charging = 8;
     private const byte Unknown = 255;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct SYSTEM_POWER_STATUS
-    {
-        public byte ACLineStatus;
-        public byte BatteryFlag;
-        public byte BatteryLifePercent;
-        public byte SystemStatusFlag;
-        public int BatteryLifeTime;
-        public int BatteryFullLifeTime;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
 
     /// <summary>The packs; empty on a machine without one, null when neither source could be read.</summary>
     public IReadOnlyList<BatteryFacts>? ReadBatteries()
@@ -88,7 +72,7 @@ public sealed class WindowsBatteryHealthSources : IBatteryHealthSources
     /// <summary>All null when the call fails or Windows reports the value as unknown (255).</summary>
     public ChargeFacts ReadCharge()
     {
-        if (!GetSystemPowerStatus(out var status))
+        if (!WindowsPowerStatusReader.GetSystemPowerStatus(out var status))
         {
             return new ChargeFacts(null, null, null, null);
         }
