@@ -6,7 +6,8 @@ namespace MelteNo.Core.Services;
 [SupportedOSPlatform("macos")]
 public sealed class MacDeviceSecretStore : IDeviceSecretStore
 {
-    private const string Service = "365 IT Guard";
+    /// <summary>The app's own folder name, the one its history lives under, names the Keychain service.</summary>
+    private static readonly string Service = new DirectoryInfo(MetricHistoryStore.DefaultPath).Parent!.Parent!.Name;
     private const string Account = "device-identity";
 
     public byte[]? Read() => MacKeychain.Read(Service, Account);

@@ -10,9 +10,10 @@ namespace MelteNo.Core.Services;
 [SupportedOSPlatform("windows")]
 public sealed class WindowsDeviceSecretStore : IDeviceSecretStore
 {
-    private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "365 IT Guard", "device-identity.bin");
+    /// <summary>The app's folder under the local profile: the one its metric history lives in.</summary>
+    private static readonly string AppDataFolder = Path.GetDirectoryName(Path.GetDirectoryName(MetricHistoryStore.DefaultPath))!;
+
+    private static readonly string FilePath = Path.Combine(AppDataFolder, "device-identity.bin");
 
     public byte[]? Read() => File.Exists(FilePath)
         ? ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser)
