@@ -6,7 +6,7 @@ namespace MelteNo.Core.Services;
 internal sealed class StandInSecretStore : IDeviceSecretStore
 {
     private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "MelteNo.Core stand-in", "device-identity.json");
 
     public byte[]? Read() => File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
