@@ -113,11 +113,13 @@ public sealed class ProgramFixture : IAsyncLifetime
         };
         start.ArgumentList.Add(Path.Combine(folder, "MelteNo.Core.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        // Settings come only from the arguments; the stand-in secret store keeps to the temp folder.
+        // Settings come only from the arguments; the stand-in secret store keeps to the temp folder,
+        // and clear-temp-files empties a temp folder of the run's own.
         foreach (var name in start.Environment.Keys.Where(k => k.StartsWith("SENTINEL_")).ToList())
             start.Environment.Remove(name);
         Directory.CreateDirectory(historyDir);
         start.Environment["TELDALIX_HISTORY_DIR"] = historyDir;
+        start.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(historyDir, "tmp")).FullName;
         start.Environment["XDG_DATA_HOME"] = Path.Combine(historyDir, "data");
         return Process.Start(start)!;
     }
