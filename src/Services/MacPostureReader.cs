@@ -15,8 +15,8 @@ internal static class MacPostureReader
 
     public static MacPostureOutputs Read()
     {
-        // defaults takes the plist path without its extension.
-        var xprotectVersion = Run("/usr/bin/defaults", "read", XProtectPlist[..^".plist".Length], "CFBundleShortVersionString")?.Trim();
+        // defaults takes the plist path without its extension; a failed read's message is on stderr.
+        var xprotectVersion = Run("/usr/bin/defaults", ["read", XProtectPlist[..^".plist".Length], "CFBundleShortVersionString"], standardOutputOnly: true)?.Trim();
         DateTimeOffset? xprotectUpdated = File.Exists(XProtectPlist)
             ? new DateTimeOffset(File.GetLastWriteTimeUtc(XProtectPlist), TimeSpan.Zero)
             : null;
@@ -30,9 +30,11 @@ internal static class MacPostureReader
             XProtectUpdated: xprotectUpdated);
     }
 
-    /// <summary>The tool's output (spctl writes its answer to stderr), or null when it could not
-    /// be run or hung.</summary>
-    private static string? Run(string file, params string[] arguments)
+    private static string? Run(string file, params string[] arguments) => Run(file, arguments, standardOutputOnly: false);
+
+    /// <summary>The tool's output (spctl writes its answer to stderr, so it is kept unless
+    /// <paramref name="standardOutputOnly"/>), or null when it could not be run or hung.</summary>
+    internal static string? Run(string file, string[] arguments, bool standardOutputOnly)
     {
         try
         {
@@ -47,7 +49,7 @@ internal static class MacPostureReader
             var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(TimeSpan.FromSeconds(5))) { process.Kill(); return null; }
-            var text = output.Result + error.Result;
+            var text = standardOutputOnly ? output.Result : output.Result + error.Result;
             return string.IsNullOrWhiteSpace(text) ? null : text;
         }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or IOException)

@@ -29,7 +29,15 @@ public sealed class MacSystemProcessList : ISystemProcessList
     private static extern int proc_pid_rusage(int pid, int flavor, byte[] buffer);
 
     [DllImport("libSystem.dylib", EntryPoint = "mach_timebase_info")]
-    private static extern int mach_timebase_info(out (uint Numer, uint Denom) info);
+    private static extern int mach_timebase_info(out MachTimebaseInfo info);
+
+    /// <summary>mach_timebase_info_data_t; a value tuple can't be marshalled.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MachTimebaseInfo
+    {
+        public uint Numer;
+        public uint Denom;
+    }
 
     /// <summary>rusage times are Mach absolute units; on Apple silicon a unit is not a nanosecond.</summary>
     private static readonly double NanosecondsPerUnit =

@@ -1,5 +1,5 @@
-// STAND-IN, not part of the agent: CPU load and clock from /proc/stat and /proc/cpuinfo, in place of
-// the macOS tick counters, for the stand-in platform. Like the macOS sensors, the load is the busy
+// STAND-IN, not part of the agent: CPU load and clock from /proc/stat and /proc/cpuinfo (or
+// cpufreq), in place of the macOS tick counters, for the stand-in platform. Like the macOS sensors, the load is the busy
 // share of the ticks between two reads, so the first read has none.
 using MelteNo.Core.Models;
 
@@ -54,7 +54,8 @@ internal sealed class StandInHardwareSensors : IHardwareSensors
         }
     }
 
-    /// <summary>The mean of the cores' current clocks.</summary>
+    /// <summary>The mean of the cores' current clocks: /proc/cpuinfo's "cpu MHz" lines, which an Arm
+    /// machine's lacks, else each core's cpufreq scaling_cur_freq (kHz).</summary>
     private static double? ClockMhz()
     {
         try
@@ -63,6 +64,12 @@ internal sealed class StandInHardwareSensors : IHardwareSensors
                 .Where(line => line.StartsWith("cpu MHz", StringComparison.Ordinal))
                 .Select(line => double.Parse(line[(line.IndexOf(':') + 1)..], System.Globalization.CultureInfo.InvariantCulture))
                 .ToList();
+            if (clocks.Count == 0)
+                clocks = Directory.EnumerateDirectories("/sys/devices/system/cpu", "cpu*")
+                    .Select(cpu => Path.Combine(cpu, "cpufreq", "scaling_cur_freq"))
+                    .Where(File.Exists)
+                    .Select(path => double.Parse(File.ReadAllText(path), System.Globalization.CultureInfo.InvariantCulture) / 1000)
+                    .ToList();
             return clocks.Count > 0 ? Math.Round(clocks.Average()) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using MelteNo.Core.Services;
 
 namespace MelteNo.Core.Tests;
@@ -33,5 +34,17 @@ public sealed class MacHardwareParsingTests
         Assert.Equal(["cpu:healthy", "motherboard:healthy", "ram:healthy", "storage:critical", "battery:warning"],
             profile.Components.Select(c => $"{c.Category}:{c.Status}"));
         Assert.Equal(("4", "512"), (profile.Components[0].Details["performanceCores"], profile.Components[^1].Details["cycleCount"]));
+    }
+
+    [Fact]
+    public void The_mach_timebase_is_read_into_a_marshallable_struct_of_two_uints() =>
+        Assert.Equal(8, Marshal.SizeOf<MacSystemProcessList.MachTimebaseInfo>());
+
+    [Fact]
+    public void A_failed_read_gives_no_output_where_only_standard_output_counts()
+    {
+        string[] failing = ["-c", "echo 'The domain/default pair does not exist' >&2; exit 1"];
+        Assert.Null(MacPostureReader.Run("/bin/sh", failing, standardOutputOnly: true));
+        Assert.NotNull(MacPostureReader.Run("/bin/sh", failing, standardOutputOnly: false));
     }
 }

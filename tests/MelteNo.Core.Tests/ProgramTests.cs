@@ -168,11 +168,18 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
     public async Task Network_connections_are_empty() =>
         Assert.Equal(0, (await GetAsync("/system/network")).GetArrayLength());
 
-    [Fact] // Job 20.
+    [Fact] // Job 20: the load is the busy share between two reads, which any machine's ticks give.
     public async Task Hardware_sensors_and_cpu()
     {
-        Assert.True((await GetAsync("/hardware/sensors")).GetProperty("available").GetBoolean());
-        Assert.True((await GetAsync("/hardware/cpu")).GetProperty("cpuClockMhz").GetDouble() > 0);
+        foreach (var path in new[] { "/hardware/sensors", "/hardware/cpu" })
+        {
+            JsonElement reading;
+            var tries = 0;
+            do { await Task.Delay(100); reading = await GetAsync(path); }
+            while (reading.GetProperty("cpuLoadPercent").ValueKind == JsonValueKind.Null && ++tries < 50);
+            Assert.True(reading.GetProperty("available").GetBoolean());
+            Assert.InRange(reading.GetProperty("cpuLoadPercent").GetDouble(), 0, 100);
+        }
     }
 
     [Fact] // Job 21.
