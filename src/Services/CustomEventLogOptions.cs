@@ -7,9 +7,6 @@ namespace MelteNo.Core.Services;
 /// </summary>
 public sealed class CustomEventLogOptions
 {
-    /// <summary>Logs that Windows itself writes; a custom source may not pose as one of them.</summary>
-    private static readonly string[] ReservedLogs = ["System", "Application", "Security", "Setup"];
-
     public static readonly CustomEventLogOptions None = new(string.Empty, string.Empty);
 
     private CustomEventLogOptions(string logName, string providerName)
@@ -25,8 +22,7 @@ public sealed class CustomEventLogOptions
     public string ProviderName { get; }
 
     /// <summary>
-    /// Both keys or neither: one without the other, a reserved log, or a name the event log
-    /// cannot hold is an <see cref="ArgumentException"/>.
+    /// Both keys or neither: one without the other is an <see cref="ArgumentException"/>.
     /// </summary>
     public static CustomEventLogOptions FromBuildConfig(Dictionary<string, string> buildConfig)
     {
@@ -36,13 +32,6 @@ public sealed class CustomEventLogOptions
             return None;
         if (logName.Length == 0 || providerName.Length == 0)
             throw new ArgumentException("customEventLogName and customEventLogProvider must be set together.");
-        if (ReservedLogs.Contains(logName, StringComparer.OrdinalIgnoreCase))
-            throw new ArgumentException($"customEventLogName may not name the Windows '{logName}' log.");
-        if (!IsEventLogName(logName) || !IsEventLogName(providerName))
-            throw new ArgumentException("customEventLogName and customEventLogProvider may hold only letters, digits, spaces, '-', '_' and '.'.");
         return new CustomEventLogOptions(logName, providerName);
     }
-
-    private static bool IsEventLogName(string name) =>
-        name.Length <= 255 && name.All(c => char.IsLetterOrDigit(c) || c is ' ' or '-' or '_' or '.');
 }

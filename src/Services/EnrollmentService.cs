@@ -74,11 +74,7 @@ public sealed class EnrollmentService(
             store.Save(new DeviceIdentity(response.DeviceId, response.DeviceSecret, friendlyName,
                 response.OrganizationId, response.OrganizationName));
             // A new identity starts with no check-in history of its own.
-            lock (_gate)
-            {
-                (_lastCheckInAt, _lastCheckInStatus, _lastError) = (null, null, null);
-                (_subscriptionInactive, _enrollmentRevoked) = (false, false);
-            }
+            ForgetCheckIns();
             return Done();
         }
         catch (Exception ex) when (IsServiceFailure(ex, ct))
@@ -167,12 +163,17 @@ public sealed class EnrollmentService(
         {
             return Refused(ex.Message);
         }
+        ForgetCheckIns();
+        return Done();
+    }
+
+    private void ForgetCheckIns()
+    {
         lock (_gate)
         {
             (_lastCheckInAt, _lastCheckInStatus, _lastError) = (null, null, null);
             (_subscriptionInactive, _enrollmentRevoked) = (false, false);
         }
-        return Done();
     }
 
     /// <summary>

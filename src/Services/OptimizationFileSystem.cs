@@ -16,8 +16,8 @@ public abstract class OptimizationFileSystem : IOptimizationFileSystem
     };
 
     public abstract bool IsWindows { get; }
-    public virtual string TempPath => Path.GetTempPath();
-    public virtual string LocalApplicationDataPath => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    public string TempPath => Path.GetTempPath();
+    public string LocalApplicationDataPath => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
     public string CreateTemporaryFilePath(string prefix, string extension) =>
         Path.Combine(TempPath, $"{prefix}{Guid.NewGuid():N}{extension}");

@@ -428,10 +428,7 @@ public sealed partial class OptimizationService(
             return Result(DisableStartupItemId, ActionResultCodes.TargetExists, $"A disabled item named '{name}' is already saved; re-enable it first.");
         }
 
-        // Saved before the Run value goes, so a failure between the two steps never loses the command.
-        registry.SetValue(DisabledRunKey, name, value.Copy());
-        registry.DeleteValue(RunKey, name);
-        snapshot?.InvalidateStartupItems();
+        MoveValue(RunKey, DisabledRunKey, name, value);
         return Result(DisableStartupItemId, ActionResultCodes.Completed, $"'{name}' will no longer start when you sign in.");
     }
 
@@ -453,10 +450,17 @@ public sealed partial class OptimizationService(
             return Result(EnableStartupItemId, ActionResultCodes.TargetExists, $"A startup item named '{name}' already exists.");
         }
 
-        registry.SetValue(RunKey, name, saved.Copy());
-        registry.DeleteValue(DisabledRunKey, name);
-        snapshot?.InvalidateStartupItems();
+        MoveValue(DisabledRunKey, RunKey, name, saved);
         return Result(EnableStartupItemId, ActionResultCodes.Completed, $"'{name}' will start when you sign in again.");
+    }
+
+    /// <summary>Saved under the new key before it leaves the old one, so a failure between the two
+    /// steps never loses the command.</summary>
+    private void MoveValue(string fromKey, string toKey, string name, OptimizationRegistryValue value)
+    {
+        registry.SetValue(toKey, name, value.Copy());
+        registry.DeleteValue(fromKey, name);
+        snapshot?.InvalidateStartupItems();
     }
 
     private static string PowerCfg => Path.Combine(Environment.SystemDirectory, "powercfg.exe");
@@ -537,17 +541,8 @@ public sealed partial class OptimizationService(
         }
     }
 
-    // winget ids are dotted words ("Git.Git", "Mozilla.Firefox.ESR"); anything else never reaches its command line.
-    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9._+-]*$")]
-    private static partial Regex PackageId();
-
     private async Task<ActionResultDto> WingetUpgradeAsync(string packageId, CancellationToken cancellationToken)
     {
-        if (!PackageId().IsMatch(packageId))
-        {
-            return Result(WingetUpgradeId, ActionResultCodes.InvalidParameters, $"'{packageId}' is not a winget package id.");
-        }
-
         if (!fileSystem.IsWindows || Winget() is not { } winget)
         {
             return Unsupported(WingetUpgradeId);

@@ -183,24 +183,18 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
         if (!OperatingSystem.IsWindows())
             return;
 
-        // "Processor Information" is the modern category; "Processor" is the classic fallback on
-        // systems where the former is missing or its counters are corrupt.
-        foreach (var category in new[] { "Processor Information", "Processor" })
+        try
         {
-            try
-            {
-                var counter = new PerformanceCounter(category, "% Processor Time", "_Total", readOnly: true);
-                // The first NextValue on a rate counter always returns 0; priming it here makes
-                // the first real read return a rate.
-                counter.NextValue();
-                _cpuCounter = counter;
-                _cpuCounterReady = true;
-                return;
-            }
-            catch
-            {
-                // try the next category; if none works CPU stays not-available
-            }
+            var counter = new PerformanceCounter("Processor Information", "% Processor Time", "_Total", readOnly: true);
+            // The first NextValue on a rate counter always returns 0; priming it here makes the
+            // first real read return a rate.
+            counter.NextValue();
+            _cpuCounter = counter;
+            _cpuCounterReady = true;
+        }
+        catch
+        {
+            // CPU stays not-available.
         }
     }
 

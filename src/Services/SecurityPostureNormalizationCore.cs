@@ -117,7 +117,7 @@ internal static class SecurityPostureNormalizationCore
         RawSecurityPosture? raw, string? name, Func<string, bool> fileExists,
         Func<string, (bool? Valid, string? Publisher)> readSignature)
     {
-        if (string.IsNullOrWhiteSpace(name) || name.Length > 256)
+        if (string.IsNullOrWhiteSpace(name))
             return SecurityProductLaunchTargetDto.Refused(SecurityProductLaunchStatus.InvalidName);
         if (raw is not { Available: true })
             return SecurityProductLaunchTargetDto.Refused(SecurityProductLaunchStatus.Unavailable);

@@ -14,7 +14,7 @@ internal static class StandInPlatform
         services.AddSingleton<ISystemProcessList, StandInProcessList>();
         services.AddSingleton<IServiceHostMap>(_ => EmptyServiceHostMap.Instance);
         // The macOS classes below only read files and folders (the user's cloud-storage folders,
-        // the trash, crash reports), so they run here unchanged.
+        // the temp folder, crash reports), so they run here unchanged.
 #pragma warning disable CA1416
         services.AddSingleton(_ => CloudStorageDetector.ForCurrentMacUser());
         services.AddSingleton<IOptimizationFileSystem>(_ => new MacOptimizationFileSystem());
