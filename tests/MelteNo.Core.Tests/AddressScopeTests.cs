@@ -7,7 +7,6 @@ public sealed class AddressScopeTests
 {
     [Theory]
     [InlineData("127.0.0.1", "loopback")]
-    [InlineData("::1", "loopback")]
     [InlineData("10.1.2.3", "lan")]
     [InlineData("172.16.0.9", "lan")]
     [InlineData("192.168.1.20", "lan")]

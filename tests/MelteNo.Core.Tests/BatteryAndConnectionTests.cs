@@ -18,7 +18,7 @@ public sealed class BatteryAndConnectionTests
     [Fact]
     public void Battery_reports_health_per_pack_and_caches_packs_but_retries_an_unread_probe()
     {
-        var clock = new ManualClock(DateTimeOffset.UtcNow);
+        var clock = new TestClock(DateTimeOffset.UtcNow);
         var sources = new Packs(new(null, true, false, 97)) { Next = null };
         var service = new BatteryHealthService(sources, clock);
 

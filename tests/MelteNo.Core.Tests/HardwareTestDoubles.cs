@@ -41,13 +41,6 @@ internal sealed class FakeMemoryReader(MemoryHealthReadResult result) : IMemoryH
     public MemoryHealthReadResult ReadMemoryHealth() => result;
 }
 
-internal sealed class ManualClock(DateTimeOffset now) : TimeProvider
-{
-    public DateTimeOffset Now { get; set; } = now;
-
-    public override DateTimeOffset GetUtcNow() => Now;
-}
-
 internal static class Events
 {
     public static WindowsEventLogReadResult Of(params WindowsEventLogEntry[] events) => new(events);

@@ -1,32 +1,11 @@
 using MelteNo.Core.Models;
 using MelteNo.Core.Services;
+using Files = MelteNo.Core.Tests.OptimizationServiceTests.Files;
 
 namespace MelteNo.Core.Tests;
 
 public sealed class MaintenanceSignalsServiceTests
 {
-    private sealed class Files : IOptimizationFileSystem
-    {
-        public Dictionary<string, long> Sizes { get; } = new();
-        public HashSet<string> Unreadable { get; } = new();
-        public bool Bin { get; init; } = true;
-        public bool IsWindows => Bin;
-        public string TempPath => "/tmp";
-        public string LocalApplicationDataPath => "/local";
-        public string CreateTemporaryFilePath(string prefix, string extension) => throw new NotSupportedException();
-        public string ReadAllText(string path) => throw new NotSupportedException();
-        public bool DirectoryExists(string path) => Sizes.Keys.Any(f => f.StartsWith(path + "/"));
-        public IEnumerable<string> EnumerateFiles(string path, bool recursive = false) => Sizes.Keys.Where(f => f.StartsWith(path + "/"));
-        public IEnumerable<string> EnumerateDirectories(string path) => [];
-        public long GetFileLength(string path) => Unreadable.Contains(path) ? throw new IOException("locked") : Sizes[path];
-        public FileAttributes GetAttributes(string path) => FileAttributes.Normal;
-        public void DeleteFile(string path) => Sizes.Remove(path);
-        public void DeleteDirectory(string path, bool recursive) { }
-        public long? GetRecycleBinItemCount() => 3;
-        public int EmptyRecycleBin() => 0;
-        public (long ItemCount, long TotalBytes)? GetRecycleBinInfo() => (3, 4096);
-    }
-
     private sealed class Power : IPowerStatusReader
     {
         public int Reads;
@@ -39,17 +18,22 @@ public sealed class MaintenanceSignalsServiceTests
     }
 
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
+    private static readonly string Cache = Path.Combine(Path.GetTempPath(), "cache");
+    private static readonly string A = Path.Combine(Cache, "a");
 
     [Fact]
     public void Signals_gather_power_bin_caches_and_crashes_per_app()
     {
-        var files = new Files { Sizes = { ["/cache/a/1"] = 100, ["/cache/a/2"] = 50, ["/cache/b/1"] = 7 } };
+        var files = new Files { RecycleBinInfo = (3, 4096) };
+        files.Add(Path.Combine(A, "1"), 100);
+        files.Add(Path.Combine(A, "2"), 50);
+        files.Add(Path.Combine(Cache, "b", "1"), 7);
         var crashes = new Crashes(new AppCrashReadResult([
             new AppCrashEvent("Editor", false, Now.AddDays(-3)),
             new AppCrashEvent("editor", true, Now.AddHours(-2)),
             new AppCrashEvent("Editor", false, Now.AddHours(-1)),
             new AppCrashEvent("Player", false, Now.AddDays(-2))]));
-        var service = new MaintenanceSignalsService(files, new Power(), crashes, () => ["/cache/a", "/cache/b", "/cache/missing"]);
+        var service = new MaintenanceSignalsService(files, new Power(), crashes, () => [A, Path.Combine(Cache, "b"), Path.Combine(Cache, "missing")]);
 
         var signals = service.Get(fresh: false);
 
@@ -82,8 +66,10 @@ public sealed class MaintenanceSignalsServiceTests
     [Fact]
     public void Unreadable_sources_answer_unavailable_or_partial()
     {
-        var files = new Files { Bin = false, Sizes = { ["/cache/a/1"] = 100, ["/cache/a/2"] = 50 }, Unreadable = { "/cache/a/2" } };
-        var service = new MaintenanceSignalsService(files, new Power(), new Crashes(new([], "log unreadable")), () => ["/cache/a"]);
+        var files = new Files { IsWindows = false };
+        files.Add(Path.Combine(A, "1"), 100);
+        files.Add(Path.Combine(A, "2"), 50, locked: true);
+        var service = new MaintenanceSignalsService(files, new Power(), new Crashes(new([], "log unreadable")), () => [A]);
 
         var signals = service.Get(fresh: true);
 

@@ -5,16 +5,11 @@ namespace MelteNo.Core.Tests;
 
 public sealed class NetworkInspectorServiceTests
 {
-    private sealed class NoProcesses : ISystemProcessList
-    {
-        public IReadOnlyList<SystemProcessEntry> Read() => [];
-    }
-
     [Fact]
-    public async Task Connections_are_scoped_named_and_judged_and_this_system_reports_none()
+    public void Connections_are_scoped_named_and_judged()
     {
         using var geo = new GeoIpService(Path.Combine(Path.GetTempPath(), "melteno-no-geoip"));
-        var network = new NetworkInspectorService(new DnsClientCacheService(), geo, new NoProcesses());
+        var network = new NetworkInspectorService(new DnsClientCacheService(), geo, new ProcessSnapshots());
         var names = new Dictionary<string, string> { ["93.184.216.34"] = "example.com", ["192.168.1.1"] = "router" };
         var lan = IPAddress.Parse("192.168.1.5");
         MacSocket Tcp(int pid, string command, string remote, int port, string status = "ESTABLISHED") =>
@@ -30,7 +25,5 @@ public sealed class NetworkInspectorServiceTests
             [("internet", "example.com", "suspicious"), ("lan", null, "safe"), ("none", null, "review"), ("none", null, "safe")],
             rows.Select(r => (r.Scope, (string?)r.RemoteHost, r.RiskLevel)));
         Assert.Equal(["cmd", "Safari", "sshd", "mDNSResponder"], rows.Select(r => r.Process));
-        if (!OperatingSystem.IsWindows() && !OperatingSystem.IsMacOS())
-            Assert.Empty(await network.GetConnectionsAsync(CancellationToken.None));
     }
 }

@@ -4,20 +4,13 @@ namespace MelteNo.Core.Tests;
 
 public sealed class ProcessInspectorServiceTests
 {
-    /// <summary>Hands out the given snapshots in turn.</summary>
-    private sealed class Snapshots(params SystemProcessEntry[][] reads) : ISystemProcessList
-    {
-        private int _next;
-        public IReadOnlyList<SystemProcessEntry> Read() => reads[Math.Min(_next++, reads.Length - 1)];
-    }
-
     [Fact]
     public async Task Processes_are_ranked_by_cpu_over_the_sample_then_by_memory()
     {
         var started = DateTimeOffset.UtcNow.AddHours(-1);
         SystemProcessEntry Entry(int pid, string name, long mb, double cpuSeconds) =>
             new(pid, name, mb << 20, TimeSpan.FromSeconds(cpuSeconds), started, 1);
-        var list = new Snapshots(
+        var list = new ProcessSnapshots(
             [Entry(1, "busy", 10, 0), Entry(2, "idle", 500, 3)],
             [Entry(1, "busy", 10, 100), Entry(2, "idle", 500, 3), Entry(3, "new", 900, 1)]);
         var inspector = new ProcessInspectorService(processList: list);

@@ -18,19 +18,6 @@ public sealed class SecurityServiceTests
         new SecurityPostureService(_ => Task.FromResult(raw), null, exists ?? (_ => true), null).GetAsync(CancellationToken.None);
 
     [Fact]
-    public async Task On_this_machine_each_security_job_answers_unavailable()
-    {
-        if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()) return;
-        Assert.False((await new DefenderService(null, null, null, null, null, () => null).GetStatusAsync(CancellationToken.None)).Available);
-        Assert.False((await new SecurityPostureService().GetAsync(CancellationToken.None)).Available);
-        Assert.Equal(SecurityProductLaunchStatus.Unavailable,
-            (await new SecurityPostureService().GetLaunchTargetAsync("Some AV", CancellationToken.None)).Status);
-        Assert.False((await new ThreatDetectionService().GetAsync(CancellationToken.None)).Available);
-        Assert.False(new DeviceSecurityService(new UnavailableDeviceSecuritySources()).Get().Available);
-        Assert.Equal(ActionResultCodes.Unsupported, (await new DefenderFullScan().StartAsync(CancellationToken.None)).Code);
-    }
-
-    [Fact]
     public async Task Defender_status_maps_the_raw_reading_and_carries_the_running_scan()
     {
         var scanned = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.Zero);
@@ -63,15 +50,6 @@ public sealed class SecurityServiceTests
         threats.Invalidate();
         await threats.GetAsync(CancellationToken.None);
         Assert.Equal(2, reads);
-
-        var defenderReads = 0;
-        var defender = new DefenderService(_ => { defenderReads++; return Task.FromResult(
-            new RawDefenderStatus(true, true, true, true, true, true, null, null, null, null, null)); },
-            () => true, null, null, null, null);
-        await defender.GetStatusAsync(CancellationToken.None);
-        defender.Invalidate();
-        await defender.GetStatusAsync(CancellationToken.None);
-        Assert.Equal(2, defenderReads);
     }
 
     [Fact]

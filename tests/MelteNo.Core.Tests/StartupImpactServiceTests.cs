@@ -5,11 +5,6 @@ namespace MelteNo.Core.Tests;
 
 public sealed class StartupImpactServiceTests
 {
-    private sealed class Processes(params SystemProcessEntry[] entries) : ISystemProcessList
-    {
-        public IReadOnlyList<SystemProcessEntry> Read() => entries;
-    }
-
     private static readonly StartupItemDto Heavy = new("Heavy", "\"C:\\Program Files\\Heavy\\heavy.exe\" --tray", "HKCU\\Run");
     private static readonly StartupItemDto Disky = new("Disky", "C:\\Program Files\\Disk Tool\\disky.exe", "HKLM\\Run");
     private static readonly StartupItemDto Light = new("Light", "C:\\Apps\\light.exe", "HKCU\\Run");
@@ -21,12 +16,12 @@ public sealed class StartupImpactServiceTests
     {
         var boot = DateTimeOffset.UtcNow - StartupImpactService.Window;
         var service = new StartupImpactService(
-            new Processes(
+            new ProcessSnapshots([
                 new SystemProcessEntry(10, "heavy", 0, TimeSpan.FromMilliseconds(800), boot.AddSeconds(20), 1, 100),
                 new SystemProcessEntry(11, "Heavy", 0, TimeSpan.FromMilliseconds(400), boot.AddSeconds(25), 1, 100),
                 new SystemProcessEntry(12, "disky", 0, TimeSpan.FromMilliseconds(10), boot.AddSeconds(30), 1, 500 * 1024),
                 new SystemProcessEntry(13, "light", 0, TimeSpan.FromMilliseconds(50), boot.AddSeconds(30), 1, 1024),
-                new SystemProcessEntry(14, "late", 0, TimeSpan.FromSeconds(5), boot.AddMinutes(10), 1, 0)),
+                new SystemProcessEntry(14, "late", 0, TimeSpan.FromSeconds(5), boot.AddMinutes(10), 1, 0)]),
             () => [Heavy, Disky, Light, Late, Absent],
             path,
             uptime: () => StartupImpactService.Window);
@@ -57,7 +52,7 @@ public sealed class StartupImpactServiceTests
         var measured = Measured(path).ImpactOf(Heavy);
 
         // Started well after boot: nothing is measured, so only the file can answer.
-        using var later = new StartupImpactService(new Processes(), () => [Heavy], path, uptime: () => TimeSpan.FromHours(5));
+        using var later = new StartupImpactService(new ProcessSnapshots(), () => [Heavy], path, uptime: () => TimeSpan.FromHours(5));
         await later.StartAsync(CancellationToken.None);
 
         Assert.Equal(measured, later.ImpactOf(Heavy));

@@ -1,0 +1,49 @@
+using System.Diagnostics;
+using MelteNo.Core.Models;
+using MelteNo.Core.Services;
+
+namespace MelteNo.Core.Tests;
+
+public sealed class StorageScanServiceTests
+{
+    [Fact]
+    public void Cancel_stops_a_running_scan()
+    {
+        // Links back to the folder make the walk endless (4^16 folders even where a path may hold
+        // only 32 links), so the scan is surely still running when cancelled.
+        var root = Directory.CreateTempSubdirectory("melteno-scan-").FullName;
+        foreach (var name in new[] { "a", "b", "c", "d" })
+        {
+            var link = Path.Combine(root, name);
+            if (OperatingSystem.IsWindows()) // a junction, which unlike a symbolic link needs no privilege
+                Process.Start(new ProcessStartInfo("cmd", $"/c mklink /J \"{link}\" \"{root}\"") { CreateNoWindow = true })!.WaitForExit();
+            else
+                Directory.CreateSymbolicLink(link, root);
+        }
+        var storage = new StorageScanService();
+        var id = storage.StartScan(new StorageScanRequest(root, null, null)).ScanId;
+
+        storage.Cancel(id);
+
+        SpinWait.SpinUntil(() => storage.GetStatus(id)!.State != "running", TimeSpan.FromSeconds(30));
+        Assert.Equal("cancelled", storage.GetStatus(id)!.State);
+        Directory.Delete(root, recursive: true);
+    }
+
+    [Fact]
+    public void A_saved_drive_tree_is_listed_for_its_own_volume_and_read_back()
+    {
+        var folder = Directory.CreateTempSubdirectory("melteno-saved-").FullName;
+        var store = LastStorageScanStore.BesideHistory(Path.Combine(folder, "history.db"));
+        var at = DateTimeOffset.UnixEpoch;
+        var root = new StorageScanNodeDto(@"C:\", @"C:\", 5, 1, true, [new("Users", @"C:\Users", 5, 1, true, [])]);
+        store.Save(LastStorageScanStore.Summarize(root, at, at) with { VolumeSerial = 7 });
+        store.SaveTree(new StorageSavedScanTreeDto(@"C:\", at, at, 2, 5, root, VolumeSerial: 7));
+
+        Assert.Equal([new StorageSavedScanDto(@"C:\", at)], new StorageScanService(store, volumeSerial: _ => 7).ListSaved());
+        // The same letter on another volume is another disk.
+        Assert.Empty(new StorageScanService(store, volumeSerial: _ => 8).ListSaved());
+        Assert.Equal(@"C:\Users", Assert.Single(store.ReadTree(@"c:\")!.Root.Children).Path);
+        Directory.Delete(folder, recursive: true);
+    }
+}
