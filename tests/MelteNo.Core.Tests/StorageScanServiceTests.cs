@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MelteNo.Core.Models;
 using MelteNo.Core.Services;
 
@@ -9,17 +8,10 @@ public sealed class StorageScanServiceTests
     [Fact]
     public void Cancel_stops_a_running_scan()
     {
-        // Links back to the folder make the walk endless (4^16 folders even where a path may hold
-        // only 32 links), so the scan is surely still running when cancelled.
+        // The token is checked between entries, and a folder of many files is still being walked
+        // when the cancel follows the start.
         var root = Directory.CreateTempSubdirectory("melteno-scan-").FullName;
-        foreach (var name in new[] { "a", "b", "c", "d" })
-        {
-            var link = Path.Combine(root, name);
-            if (OperatingSystem.IsWindows()) // a junction, which unlike a symbolic link needs no privilege
-                Process.Start(new ProcessStartInfo("cmd", $"/c mklink /J \"{link}\" \"{root}\"") { CreateNoWindow = true })!.WaitForExit();
-            else
-                Directory.CreateSymbolicLink(link, root);
-        }
+        for (var i = 0; i < 5000; i++) File.Create(Path.Combine(root, $"{i}.txt")).Dispose();
         var storage = new StorageScanService();
         var id = storage.StartScan(new StorageScanRequest(root, null, null)).ScanId;
 
