@@ -17,7 +17,7 @@ public sealed class IssueMonitorServiceTests
     private static ThreatDetectionReportDto NoThreats() => new("defender", true, 0, 0, [], "", T0);
 
     [Fact]
-    public async Task Transitions_raise_keep_and_end_issues_and_only_a_new_critical_one_notifies()
+    public async Task Transitions_raise_keep_and_end_issues_and_only_a_new_critical_one_notifies_until_acknowledged()
     {
         var clock = new TestClock(T0);
         var available = GiB; // 15/16 used: memory-critical
@@ -49,6 +49,8 @@ public sealed class IssueMonitorServiceTests
         Assert.Equal(T0, (await monitor.GetIssuesAsync(CancellationToken.None, cached: true)).Single().Since.AddMinutes(-40));
         var note = Assert.Single(center.GetPending());
         Assert.Equal(("issue", "memoryCritical", "critical"), (note.Source, note.Kind, note.Severity));
+        center.Acknowledge(["unknown", note.Id]);
+        Assert.Empty(center.GetPending());
     }
 
     [Fact]

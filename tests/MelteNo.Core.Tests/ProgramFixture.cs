@@ -27,6 +27,7 @@ public sealed class ProgramFixture : IAsyncLifetime
     public string HistoryDir => Path.Combine(_root, "history");
     public HttpClient Bare { get; } = new();
     public HttpClient Api { get; } = new();
+    public int ProcessId => _process.Id;
 
     /// <summary>An empty folder, deleted with the fixture.</summary>
     public string NewFolder() => Directory.CreateDirectory(Path.Combine(_root, Guid.NewGuid().ToString("N"))).FullName;
@@ -52,8 +53,7 @@ public sealed class ProgramFixture : IAsyncLifetime
         var port = FreePort();
         Bare.BaseAddress = Api.BaseAddress = new Uri($"http://127.0.0.1:{port}");
         Api.DefaultRequestHeaders.Add("x-sentinel-token", Token);
-        _process = Start(AppFolder, HistoryDir, "--port", port.ToString(), "--token", Token, "--api-url", CloudUrl,
-            "--webapp-origin", "http://127.0.0.1:5173", "--latency-probe-host", "127.0.0.1");
+        _process = StartServing(HistoryDir, port);
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
@@ -83,6 +83,11 @@ public sealed class ProgramFixture : IAsyncLifetime
         Api.Dispose();
         Directory.Delete(_root, recursive: true);
     }
+
+    /// <summary>Starts another serving program, with this one's settings, on a port of its own.</summary>
+    public Process StartServing(string historyDir, int? port = null) =>
+        Start(AppFolder, historyDir, "--port", (port ?? FreePort()).ToString(), "--token", Token, "--api-url", CloudUrl,
+            "--webapp-origin", "http://127.0.0.1:5173", "--latency-probe-host", "127.0.0.1");
 
     /// <summary>Runs a short-lived start of the program and answers its exit code and output.</summary>
     public static async Task<(int Code, string Output)> RunAsync(string folder, string historyDir, params string[] args)

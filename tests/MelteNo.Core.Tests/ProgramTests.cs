@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Text.Json;
+using MelteNo.Core.Services;
 
 namespace MelteNo.Core.Tests;
 
@@ -34,6 +36,12 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
     }
 
     private string Temp() => program.NewFolder();
+
+    private static async Task Until(Func<Task<bool>> done, string failure)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); !await done(); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < deadline, failure);
+    }
 
     // Job 1 and the start's rules.
     [Fact]
@@ -100,23 +108,36 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
     public async Task System_info() =>
         Assert.Equal(Environment.ProcessorCount, (await GetAsync("/system/info")).GetProperty("processorCount").GetInt32());
 
-    [Fact] // Job 5.
+    [Fact] // Job 5: the security part is cached for 30 seconds, and a refresh has it read again.
     public async Task System_snapshot_and_posture_refresh()
     {
-        Assert.Equal(Environment.MachineName, (await GetAsync("/system/snapshot")).GetProperty("system").GetProperty("machineName").GetString());
-        Assert.True((await PostAsync("/security/posture/refresh", new { })).GetProperty("ok").GetBoolean());
+        async Task<string[]> SecurityReadAt()
+        {
+            var snapshot = await GetAsync("/system/snapshot");
+            Assert.Equal(Environment.MachineName, snapshot.GetProperty("system").GetProperty("machineName").GetString());
+            return new[] { "defender", "posture", "detections" }.Select(part => snapshot.GetProperty(part).GetProperty("collectedAt").GetString()!).ToArray();
+        }
+
+        var cached = await SecurityReadAt();
+        await PostAsync("/security/posture/refresh", new { });
+        Assert.All(cached.Zip(await SecurityReadAt()), read => Assert.NotEqual(read.First, read.Second));
     }
 
     [Fact] // Job 6.
     public async Task Processes_and_their_history()
     {
         Assert.True((await GetAsync("/system/processes")).GetProperty("processCount").GetInt32() > 0);
-        Assert.Equal(JsonValueKind.Array, (await GetAsync("/system/processes/history")).GetProperty("processes").ValueKind);
+        Assert.Contains((await GetAsync("/system/processes/history")).GetProperty("processes").EnumerateArray(),
+            p => p.GetProperty("pids").EnumerateArray().Any(pid => pid.GetInt32() == program.ProcessId));
     }
 
-    [Fact] // Job 7.
-    public async Task Performance_history() =>
-        Assert.Equal(2, (await GetAsync("/system/performance/history?seconds=60")).GetProperty("intervalSeconds").GetInt32());
+    [Fact] // Job 7: the sampler's points are two seconds apart, so the last second holds only the newest.
+    public async Task Performance_history()
+    {
+        await Until(async () => (await GetAsync("/system/performance/history")).GetProperty("timestamps").GetArrayLength() > 1,
+            "The sampler took no second sample.");
+        Assert.Equal(1, (await GetAsync("/system/performance/history?seconds=1")).GetProperty("timestamps").GetArrayLength());
+    }
 
     [Fact] // Job 8.
     public async Task Report_summary_takes_24h_and_7d_only()
@@ -180,9 +201,15 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
         Assert.Contains((await GetAsync("/hardware/profile?fresh=true")).GetProperty("components").EnumerateArray(),
             c => c.GetProperty("category").GetString() == "cpu");
 
-    [Fact] // Job 22.
-    public async Task Connection_status() =>
-        Assert.True((await GetAsync("/network/status")).GetProperty("available").GetBoolean());
+    [Fact] // Job 22: every wired or wireless adapter this machine has up is listed as connected.
+    public async Task Connection_status()
+    {
+        var up = NetworkInterface.GetAllNetworkInterfaces().Count(n => n.OperationalStatus == OperationalStatus.Up
+            && (n.Supports(NetworkInterfaceComponent.IPv4) || n.Supports(NetworkInterfaceComponent.IPv6))
+            && NetworkInterfaceSources.KindOf(n.NetworkInterfaceType, n.Description, n.Name) is AdapterKind.Ethernet or AdapterKind.Wifi);
+        var adapters = (await GetAsync("/network/status")).GetProperty("adapters").EnumerateArray();
+        Assert.Equal(Math.Min(up, 6), adapters.Count(a => a.GetProperty("connected").GetBoolean()));
+    }
 
     [Fact] // Job 23.
     public async Task Storage_drives_scan_cancel_and_saved_scans()
@@ -225,10 +252,29 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
     public async Task Maintenance_signals() =>
         Assert.True((await GetAsync("/system/maintenance-signals?fresh=true")).GetProperty("power").GetProperty("available").GetBoolean());
 
-    [Fact] // Job 27.
+    [Fact] // Job 27: CheckInHostedService checks in at start, here in a second start with this identity.
     public async Task Enroll_check_in_and_reset()
     {
         var deviceId = await EnsureEnrolledAsync();
+        var (data, history) = (Path.Combine(program.HistoryDir, "data"), Temp());
+        foreach (var file in Directory.EnumerateFiles(data, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(history, "data", Path.GetRelativePath(data, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        var checkIns = program.Cloud.CheckIns(deviceId).Count;
+        using var second = program.StartServing(history);
+        try
+        {
+            await Until(() => Task.FromResult(program.Cloud.CheckIns(deviceId).Count > checkIns), "No check-in at start.");
+        }
+        finally
+        {
+            second.Kill(entireProcessTree: true);
+            await second.WaitForExitAsync();
+        }
+
         var checkedIn = await PostAsync("/device/check-in", new { });
         Assert.Equal(program.Cloud.Find(deviceId)!.LastSeen, checkedIn.GetProperty("status").GetProperty("lastCheckInAt").GetDateTimeOffset());
         Assert.Equal(deviceId, (await GetAsync("/device/identity")).GetProperty("deviceId").GetString());
