@@ -170,16 +170,20 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
         Assert.True((await PostAsync("/notifications/ack", new { ids = new[] { "unknown" } })).GetProperty("ok").GetBoolean());
     }
 
-    [Theory] // Jobs 12-18: host-only, each answers its own unavailable result here.
-    [InlineData("/defender/status")]
-    [InlineData("/security/posture")]
-    [InlineData("/security/device")]
-    [InlineData("/security/detections")]
-    [InlineData("/apps/installed")]
-    [InlineData("/power/battery")]
-    [InlineData("/windows-update/status")]
-    public async Task Host_only_jobs_answer_unavailable(string path) =>
-        Assert.False((await GetAsync(path)).GetProperty("available").GetBoolean());
+    [Theory] // Jobs 12-18: host-only, each answers its own unavailable result here, told by a field of its own.
+    [InlineData("/defender/status", "realTimeProtectionEnabled")]
+    [InlineData("/security/posture", "verdict")]
+    [InlineData("/security/device", "secureBoot")]
+    [InlineData("/security/detections", "activeCount")]
+    [InlineData("/apps/installed", "largest")]
+    [InlineData("/power/battery", "hasBattery")]
+    [InlineData("/windows-update/status", "lastMonthlyUpdateAt")]
+    public async Task Host_only_jobs_answer_unavailable(string path, string field)
+    {
+        var result = await GetAsync(path);
+        Assert.False(result.GetProperty("available").GetBoolean());
+        Assert.True(result.TryGetProperty(field, out _));
+    }
 
     [Fact] // Job 13.
     public async Task Security_product_launch_target_is_unavailable() =>
