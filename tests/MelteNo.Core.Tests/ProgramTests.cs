@@ -198,10 +198,9 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
     {
         foreach (var path in new[] { "/hardware/sensors", "/hardware/cpu" })
         {
-            JsonElement reading;
-            var tries = 0;
-            do { await Task.Delay(100); reading = await GetAsync(path); }
-            while (reading.GetProperty("cpuLoadPercent").ValueKind == JsonValueKind.Null && ++tries < 50);
+            var reading = default(JsonElement);
+            await Until(async () => (reading = await GetAsync(path)).GetProperty("cpuLoadPercent").ValueKind != JsonValueKind.Null,
+                "No second CPU read gave a load.");
             Assert.True(reading.GetProperty("available").GetBoolean());
             Assert.InRange(reading.GetProperty("cpuLoadPercent").GetDouble(), 0, 100);
         }
