@@ -80,7 +80,7 @@ public static class PlatformServices
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("macos")]
-    static void AddMacOS(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+    internal static void AddMacOS(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
     {
         services.AddSingleton<ISystemProcessList, MacSystemProcessList>();
         // macOS has no service host processes, so a shared empty map stands in for the Windows

@@ -34,12 +34,9 @@ internal static class WindowsDefenderStatusReader
     {
         try
         {
-            var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Defender");
-            scope.Connect();
             // SELECT * rather than a column list: a column the build lacks would fail the whole
             // query, while a missing property only reads as null below.
-            using var searcher = new ManagementObjectSearcher(
-                scope, new ObjectQuery("SELECT * FROM MSFT_MpComputerStatus"));
+            using var searcher = WindowsThreatDetectionReader.DefenderSearcher("SELECT * FROM MSFT_MpComputerStatus");
             foreach (ManagementBaseObject item in searcher.Get())
             {
                 using (item)

@@ -57,7 +57,7 @@ internal static class WindowsThreatDetectionReader
     /// Each call opens its own connection, so the detection and catalog queries do not share a
     /// scope.
     /// </summary>
-    private static ManagementObjectSearcher DefenderSearcher(string query)
+    internal static ManagementObjectSearcher DefenderSearcher(string query)
     {
         var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Defender");
         scope.Connect();
