@@ -191,9 +191,9 @@ var cpuPerformanceWarningSampleCount = ParseTuningInt(
     15, 5, 20,
     "--cpu-performance-warning-samples",
     "SENTINEL_CPU_PERFORMANCE_WARNING_SAMPLES");
-// The latency probe pings 1.1.1.1; a development or test machine points it at one of its own
-// addresses.
-var latencyProbeHost = GetArg(args, "--latency-probe-host") ?? Environment.GetEnvironmentVariable("SENTINEL_LATENCY_PROBE_HOST") ?? "1.1.1.1";
+// The latency probe pings 1.1.1.1 unless set; a development or test machine points it at one of
+// its own addresses.
+var latencyProbeHost = GetArg(args, "--latency-probe-host") ?? Environment.GetEnvironmentVariable("SENTINEL_LATENCY_PROBE_HOST");
 
 var builder = WebApplication.CreateSlimBuilder(args);
 // Binding only to the IPv4 loopback address keeps the API off other network interfaces. The port

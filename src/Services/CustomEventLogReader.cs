@@ -18,7 +18,7 @@ public sealed class CustomEventLogReader(IWindowsEventLogReader inner, CustomEve
     public WindowsEventLogReadResult ReadProviderEvents(string logName, string providerName, DateTimeOffset since)
     {
         var read = inner.ReadProviderEvents(logName, providerName, since);
-        return options.IsConfigured && string.Equals(logName, options.LogName, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(logName, options.LogName, StringComparison.OrdinalIgnoreCase)
             ? read with { IsSynthetic = true }
             : read;
     }

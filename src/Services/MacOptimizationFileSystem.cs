@@ -7,10 +7,6 @@ namespace MelteNo.Core.Services;
 [SupportedOSPlatform("macos")]
 public sealed class MacOptimizationFileSystem : OptimizationFileSystem
 {
-    public override bool IsWindows => false;
-
-    public override long? GetRecycleBinItemCount() => null;
-
     public override int EmptyRecycleBin() =>
         throw new PlatformNotSupportedException("The agent empties the recycle bin on Windows only.");
 }

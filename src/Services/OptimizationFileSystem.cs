@@ -15,7 +15,7 @@ public abstract class OptimizationFileSystem : IOptimizationFileSystem
         AttributesToSkip = FileAttributes.ReparsePoint,
     };
 
-    public abstract bool IsWindows { get; }
+    public bool IsWindows => OperatingSystem.IsWindows();
     public string TempPath => Path.GetTempPath();
     public string LocalApplicationDataPath => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
@@ -30,7 +30,7 @@ public abstract class OptimizationFileSystem : IOptimizationFileSystem
     public FileAttributes GetAttributes(string path) => File.GetAttributes(path);
     public void DeleteFile(string path) => File.Delete(path);
     public void DeleteDirectory(string path, bool recursive) => Directory.Delete(path, recursive);
-    public abstract long? GetRecycleBinItemCount();
+    public long? GetRecycleBinItemCount() => GetRecycleBinInfo()?.ItemCount;
     public abstract int EmptyRecycleBin();
     public virtual (long ItemCount, long TotalBytes)? GetRecycleBinInfo() => null;
 }

@@ -77,7 +77,7 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
     private IReadOnlyList<DiskIoDto> _disks = Array.Empty<DiskIoDto>();
     private PerformanceSampleDto _latest = PerformanceSampleDto.Empty();
 
-    public PerformanceSamplerService(CpuPerformanceOptions cpuPerformanceOptions, Func<CancellationToken, Task<double?>>? latencyProbe = null, IMetricSampleSink? metricSink = null, string latencyProbeHost = "1.1.1.1")
+    public PerformanceSamplerService(CpuPerformanceOptions cpuPerformanceOptions, Func<CancellationToken, Task<double?>>? latencyProbe = null, IMetricSampleSink? metricSink = null, string? latencyProbeHost = null)
     {
         _cpuWindow = new CpuPerformanceWindow(cpuPerformanceOptions);
         _latencyProbe = latencyProbe ?? (ct => DefaultLatencyProbeAsync(latencyProbeHost, ct));
@@ -535,12 +535,12 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
         }
     }
 
-    private static async Task<double?> DefaultLatencyProbeAsync(string host, CancellationToken cancellationToken)
+    private static async Task<double?> DefaultLatencyProbeAsync(string? host, CancellationToken cancellationToken)
     {
         using var ping = new Ping();
         // 800ms timeout; a timeout or any non-success status gives null, so the last good latency
         // is kept.
-        var reply = await ping.SendPingAsync(host, 800).ConfigureAwait(false);
+        var reply = await ping.SendPingAsync(host ?? "1.1.1.1", 800).ConfigureAwait(false);
         return reply.Status == IPStatus.Success ? reply.RoundtripTime : null;
     }
 

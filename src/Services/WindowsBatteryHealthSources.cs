@@ -36,7 +36,7 @@ public sealed class WindowsBatteryHealthSources : IBatteryHealthSources
                 packs.Add(new BatteryFacts(
                     ToLong(pack["DesignedCapacity"]),
                     fullCharge.GetValueOrDefault(instance),
-                    cycles.GetValueOrDefault(instance) is { } count ? (int)count : null,
+                    (int)cycles.GetValueOrDefault(instance),
                     DriverChemistry(pack["Chemistry"]),
                     ToLong(pack["Capabilities"]) is { } capabilities && (capabilities & CapacityRelative) != 0));
             }

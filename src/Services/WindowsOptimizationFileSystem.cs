@@ -27,10 +27,6 @@ public sealed class WindowsOptimizationFileSystem : OptimizationFileSystem
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHEmptyRecycleBin(IntPtr hwnd, string? rootPath, uint flags);
 
-    public override bool IsWindows => OperatingSystem.IsWindows();
-
-    public override long? GetRecycleBinItemCount() => GetRecycleBinInfo()?.ItemCount;
-
     /// <summary>The HRESULT; 0 means the bins were emptied. No dialog, progress or sound, since
     /// the agent has no window to show them in.</summary>
     public override int EmptyRecycleBin() =>
