@@ -79,8 +79,7 @@ public sealed class EnrollmentServiceTests : IAsyncLifetime
         var periodic = new CheckInHostedService(_enrollment, new CheckInOptions { Interval = TimeSpan.FromHours(1) });
 
         await periodic.StartAsync(default);
-        for (var i = 0; i < 250 && _state.CheckIns(deviceId).Count == 0; i++)
-            await Task.Delay(20);
+        await ProgramTests.Until(() => Task.FromResult(_state.CheckIns(deviceId).Count > 0), "The start sent no check-in.");
         await periodic.StopAsync(default);
 
         var sent = Assert.Single(_state.CheckIns(deviceId));

@@ -37,7 +37,7 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
 
     private string Temp() => program.NewFolder();
 
-    private static async Task Until(Func<Task<bool>> done, string failure)
+    internal static async Task Until(Func<Task<bool>> done, string failure)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(20); !await done(); await Task.Delay(100))
             Assert.True(DateTime.UtcNow < deadline, failure);
@@ -229,8 +229,7 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
         File.WriteAllText(Path.Combine(root, "a.txt"), "hello");
         var scan = await PostAsync("/storage/scan", new { rootPath = root, maxDepth = 2, topN = 5 });
         var id = scan.GetProperty("scanId").GetString();
-        for (var i = 0; i < 40 && (await GetAsync($"/storage/scan/{id}")).GetProperty("state").GetString() == "running"; i++)
-            await Task.Delay(50);
+        await Until(async () => (await GetAsync($"/storage/scan/{id}")).GetProperty("state").GetString() != "running", "The scan did not finish.");
         Assert.Equal(5, (await GetAsync($"/storage/scan/{id}")).GetProperty("root").GetProperty("sizeBytes").GetInt64());
         Assert.Equal(id, (await PostAsync($"/storage/scan/{id}/cancel", new { })).GetProperty("scanId").GetString());
         // Only drive-letter roots ("C:\") are saved, so a folder scan here leaves no saved tree.

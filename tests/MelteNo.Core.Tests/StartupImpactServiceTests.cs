@@ -32,9 +32,8 @@ public sealed class StartupImpactServiceTests
     [Fact]
     public void Items_launched_at_boot_get_levels_from_cpu_time_and_io()
     {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "startup-impact.json");
-        var service = Measured(path);
-        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
+        using var folder = new TempDir();
+        var service = Measured(folder.File("startup-impact.json"));
 
         var heavy = service.ImpactOf(Heavy)!;
         Assert.Equal(("high", 1200L, 200L), (heavy.Level, heavy.CpuMilliseconds, heavy.IoBytes));
@@ -48,7 +47,8 @@ public sealed class StartupImpactServiceTests
     [Fact]
     public async Task A_later_run_answers_from_the_saved_measurement()
     {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "startup-impact.json");
+        using var folder = new TempDir();
+        var path = folder.File("startup-impact.json");
         var measured = Measured(path).ImpactOf(Heavy);
 
         // Started well after boot: nothing is measured, so only the file can answer.
@@ -56,6 +56,5 @@ public sealed class StartupImpactServiceTests
         await later.StartAsync(CancellationToken.None);
 
         Assert.Equal(measured, later.ImpactOf(Heavy));
-        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
     }
 }

@@ -10,7 +10,8 @@ public sealed class StorageScanServiceTests
     {
         // The token is checked between entries, and a folder of many files is still being walked
         // when the cancel follows the start.
-        var root = Directory.CreateTempSubdirectory("melteno-scan-").FullName;
+        using var folder = new TempDir();
+        var root = folder.Path;
         for (var i = 0; i < 5000; i++) File.Create(Path.Combine(root, $"{i}.txt")).Dispose();
         var storage = new StorageScanService();
         var id = storage.StartScan(new StorageScanRequest(root, null, null)).ScanId;
@@ -19,14 +20,13 @@ public sealed class StorageScanServiceTests
 
         SpinWait.SpinUntil(() => storage.GetStatus(id)!.State != "running", TimeSpan.FromSeconds(30));
         Assert.Equal("cancelled", storage.GetStatus(id)!.State);
-        Directory.Delete(root, recursive: true);
     }
 
     [Fact]
     public void A_saved_drive_tree_is_listed_for_its_own_volume_and_read_back()
     {
-        var folder = Directory.CreateTempSubdirectory("melteno-saved-").FullName;
-        var store = LastStorageScanStore.BesideHistory(Path.Combine(folder, "history.db"));
+        using var folder = new TempDir();
+        var store = LastStorageScanStore.BesideHistory(folder.File("history.db"));
         var at = DateTimeOffset.UnixEpoch;
         var root = new StorageScanNodeDto(@"C:\", @"C:\", 5, 1, true, [new("Users", @"C:\Users", 5, 1, true, [])]);
         store.Save(LastStorageScanStore.Summarize(root, at, at) with { VolumeSerial = 7 });
@@ -36,6 +36,5 @@ public sealed class StorageScanServiceTests
         // The same letter on another volume is another disk.
         Assert.Empty(new StorageScanService(store, volumeSerial: _ => 8).ListSaved());
         Assert.Equal(@"C:\Users", Assert.Single(store.ReadTree(@"c:\")!.Root.Children).Path);
-        Directory.Delete(folder, recursive: true);
     }
 }
