@@ -47,6 +47,9 @@ public sealed class AnomalyDetector
             if (open is null || now - open.LastSeenAt < _options.StaleAfter) continue;
             closed.Add(open with { Status = AnomalyStatus.Resolved, ResolvedAt = open.LastSeenAt, ResolvedReason = "stopped_monitoring" });
             series.Open = null;
+            // As in CloseAfterGap, the closed case's relearning does not carry into the next one.
+            series.Under = 0;
+            series.Relearning = null;
         }
         return closed;
     }

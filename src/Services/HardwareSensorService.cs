@@ -574,8 +574,10 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
             scope.Connect();
             var query = new ObjectQuery("SELECT FriendlyName, SerialNumber, HealthStatus FROM MSFT_PhysicalDisk");
             using var searcher = new ManagementObjectSearcher(scope, query);
-            foreach (ManagementObject disk in searcher.Get())
+            using var disks = searcher.Get();
+            foreach (ManagementObject disk in disks)
             {
+                using var _ = disk;
                 var friendly = disk["FriendlyName"]?.ToString()?.Trim();
                 // Disks whose name is blank still get listed, under a generic label.
                 if (string.IsNullOrWhiteSpace(friendly))

@@ -67,6 +67,9 @@ public static class ImageSignature
         // The file's format has no place for a signature, so neither "signed" nor "unsigned"
         // applies.
         if (embedded.Code == TrustESubjectFormUnknown) return null;
+        // A Win32 error, such as a sharing violation or a read error, means the file could not be
+        // read, not that its signature failed, so it too gives no verdict and is not cached.
+        if ((embedded.Code & 0xFFFF0000) == FacilityWin32) return null;
         // Only "no signature at all" goes on to the catalog. An embedded signature that exists but
         // fails stays a failure, and no catalog entry can override it.
         if (embedded.Code != TrustENoSignature) return (false, null);
@@ -347,6 +350,7 @@ public static class ImageSignature
     private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00080000;
     private const uint TrustENoSignature = 0x800B0100;
     private const uint TrustESubjectFormUnknown = 0x800B0003;
+    private const uint FacilityWin32 = 0x80070000;
     private const uint CERT_NAME_SIMPLE_DISPLAY_TYPE = 5;
 
     #endregion

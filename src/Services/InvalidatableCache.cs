@@ -57,7 +57,7 @@ internal sealed class InvalidatableCache<T> where T : class
                 // The stamp comes from the result itself rather than the current time, so
                 // freshness is measured from when the data was gathered, not when collection
                 // finished.
-                Volatile.Write(ref _entry, new Entry(result, _stampOf(result)));
+                Volatile.Write(ref _entry, new Entry(result, _stampOf(result), generation));
             }
 
             return result;
@@ -80,8 +80,10 @@ internal sealed class InvalidatableCache<T> where T : class
     {
         var entry = Volatile.Read(ref _entry);
         // Strictly less than the TTL, so an entry exactly TTL old is already stale; a result
-        // stamped in the future stays fresh until the clock passes it plus the TTL.
-        if (entry is not null && _timeProvider.GetUtcNow() - entry.CachedAt < _ttl)
+        // stamped in the future stays fresh until the clock passes it plus the TTL. An entry
+        // written just after an Invalidate carries the generation before it, and is not served.
+        if (entry is not null && entry.Generation == Interlocked.Read(ref _generation)
+            && _timeProvider.GetUtcNow() - entry.CachedAt < _ttl)
         {
             value = entry.Value;
             return true;
@@ -91,5 +93,5 @@ internal sealed class InvalidatableCache<T> where T : class
         return false;
     }
 
-    private sealed record Entry(T Value, DateTimeOffset CachedAt);
+    private sealed record Entry(T Value, DateTimeOffset CachedAt, long Generation);
 }

@@ -51,7 +51,9 @@ public sealed class LastStorageScanStore
     {
         lock (_gate)
         {
-            var scans = Load();
+            // A file that cannot be read now throws rather than being overwritten by this scan
+            // alone, which would erase every other drive's summary.
+            var scans = Load(throwOnReadError: true);
             // Keys compare case-insensitively, so a new scan of "c:\" replaces an older one saved
             // as "C:\".
             scans[scan.RootPath] = scan;
@@ -358,7 +360,7 @@ public sealed class LastStorageScanStore
         }
     }
 
-    private Dictionary<string, StorageLastScanDto> Load()
+    private Dictionary<string, StorageLastScanDto> Load(bool throwOnReadError = false)
     {
         var scans = new Dictionary<string, StorageLastScanDto>(StringComparer.OrdinalIgnoreCase);
         try
@@ -368,8 +370,8 @@ public sealed class LastStorageScanStore
                 return scans;
             }
 
-            // Entries with an empty root are dropped; read or parse failures leave an empty or
-            // partial dictionary instead of throwing.
+            // Entries with an empty root are dropped; parse failures, and read failures unless
+            // throwOnReadError is set, leave an empty or partial dictionary instead of throwing.
             foreach (var scan in JsonSerializer.Deserialize<StorageLastScanDto[]>(File.ReadAllText(_filePath), Json) ?? Array.Empty<StorageLastScanDto>())
             {
                 if (!string.IsNullOrEmpty(scan.RootPath))
@@ -378,7 +380,8 @@ public sealed class LastStorageScanStore
                 }
             }
         }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is JsonException
+            || !throwOnReadError && exception is IOException or UnauthorizedAccessException)
         {
         }
 

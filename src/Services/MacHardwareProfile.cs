@@ -265,9 +265,10 @@ public sealed class MacHardwareProfile : IHardwareProfile
                 UseShellExecute = false,
             });
             if (process is null) return null;
-            // Output is drained asynchronously before waiting, so a full pipe cannot stall the
+            // Both outputs are drained asynchronously before waiting, so a full pipe cannot stall the
             // child while the wait runs.
             var reading = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
             // On timeout the process is killed and null returned, which Build treats like missing
             // output.
             if (!process.WaitForExit(TimeSpan.FromSeconds(30))) { process.Kill(); return null; }

@@ -38,6 +38,8 @@ public static class MacConnectionTable
             // Start draining stdout before waiting, or a full pipe buffer would stall lsof and
             // every read would hit the timeout.
             Task<string> output = process.StandardOutput.ReadToEndAsync();
+            // Its warnings go to stderr, which is drained too for the same reason.
+            _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(Timeout))
             {
                 // A hung lsof is killed and yields an empty table rather than a partial one.
@@ -177,9 +179,9 @@ public static class MacConnectionTable
     private static string StatusName(string? state) => state switch
     {
         "LISTEN" => "LISTENING",
-        "ESTABLISHED" => "ESTABLISHED",
-        "CLOSE_WAIT" => "CLOSE_WAIT",
-        "TIME_WAIT" => "TIME_WAIT",
-        _ => "ESTABLISHED", // a row lsof omitted the state on is still open
+        null => "ESTABLISHED", // a row lsof omitted the state on is still open
+        // The other states, such as SYN_SENT or LAST_ACK, keep their own names, so a closing or
+        // half-open socket is not counted as established.
+        _ => state,
     };
 }

@@ -23,6 +23,7 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
     private readonly object _anomalyGate = new();
     private readonly object _coverageGate = new();
     private Timer? _timer;
+    private int _stopped;
     private int _ticking;
     private bool _opened;
     private DateTimeOffset _lastOpenAttempt;
@@ -98,7 +99,10 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
             // Waits out the rest of the current minute plus two seconds. At 12:00:45 that is 15 +
             // 2 = 17 s, so the first tick lands at 12:01:02, and every minute after.
             var toNextMinute = TimeSpan.FromSeconds(60 - now.Second) + TimeSpan.FromSeconds(2);
-            _timer = new Timer(_ => Tick(), null, toNextMinute, TickInterval);
+            var timer = new Timer(_ => Tick(), null, toNextMinute, TickInterval);
+            Interlocked.Exchange(ref _timer, timer);
+            // A stop or dispose that came while the store was opening found no timer to halt.
+            if (Volatile.Read(ref _stopped) == 1) timer.Dispose();
         }, CancellationToken.None);
 
         return Task.CompletedTask;
@@ -106,6 +110,7 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        Interlocked.Exchange(ref _stopped, 1);
         _timer?.Change(Timeout.Infinite, Timeout.Infinite);
 
         // A tick still running is waited for, up to five seconds, so the drain
@@ -555,5 +560,9 @@ public sealed class MetricHistoryRecorderService : IHostedService, IDisposable
         Console.Error.WriteLine($"Metric history write failed: {ex.Message}");
     }
 
-    public void Dispose() => _timer?.Dispose();
+    public void Dispose()
+    {
+        Interlocked.Exchange(ref _stopped, 1);
+        _timer?.Dispose();
+    }
 }

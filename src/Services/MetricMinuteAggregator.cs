@@ -81,12 +81,11 @@ public sealed class MetricMinuteAggregator : IMetricSampleSink
             return;
         }
 
-        // The minute is fixed before the lock is taken, so a sample taken just before a minute
-        // boundary can land in the next minute if the lock is contended.
-        var minute = MinuteStart(_timeProvider.GetUtcNow());
-
         lock (_gate)
         {
+            // The minute is fixed under the lock, so a drain that took the lock first has already
+            // judged its boundary and this sample lands in a minute that drain kept open.
+            var minute = MinuteStart(_timeProvider.GetUtcNow());
             var key = (series, minute);
             // The aggregate is a struct and is replaced, not mutated, so the folded result has to
             // be written back under the same key.

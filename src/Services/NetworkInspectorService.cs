@@ -10,6 +10,7 @@ public sealed class NetworkInspectorService
     /// Windows address-family values passed as ipVersion to the iphlpapi table calls.
     /// </summary>
     private const int AF_INET6 = 23;
+    private const uint ErrorInsufficientBuffer = 122;
 
     private readonly DnsClientCacheService _dnsCache;
     private readonly IGeoIpLookup _geo;
@@ -193,12 +194,18 @@ public sealed class NetworkInspectorService
         {
             int bufferSize = 0;
             // First call with a null buffer only reports the needed size; the table can grow
-            // before the second call, which then fails and yields nothing.
+            // before the next call, which then reports the larger size and is made again.
             GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, sort: false, ipVersion: family,
                 tableClass: TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, reserved: 0);
             buffer = Marshal.AllocHGlobal(bufferSize);
-            if (GetExtendedTcpTable(buffer, ref bufferSize, sort: false, ipVersion: family,
-                    tableClass: TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, reserved: 0) != 0)
+            uint status;
+            while ((status = GetExtendedTcpTable(buffer, ref bufferSize, sort: false, ipVersion: family,
+                    tableClass: TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, reserved: 0)) == ErrorInsufficientBuffer)
+            {
+                Marshal.FreeHGlobal(buffer);
+                buffer = Marshal.AllocHGlobal(bufferSize);
+            }
+            if (status != 0)
             {
                 // Leaving by yield break still runs the finally, so the buffer is freed.
                 yield break;
@@ -245,8 +252,14 @@ public sealed class NetworkInspectorService
             GetExtendedUdpTable(IntPtr.Zero, ref bufferSize, sort: false, ipVersion: family,
                 tableClass: UDP_TABLE_CLASS.UDP_TABLE_OWNER_PID, reserved: 0);
             buffer = Marshal.AllocHGlobal(bufferSize);
-            if (GetExtendedUdpTable(buffer, ref bufferSize, sort: false, ipVersion: family,
-                    tableClass: UDP_TABLE_CLASS.UDP_TABLE_OWNER_PID, reserved: 0) != 0)
+            uint status;
+            while ((status = GetExtendedUdpTable(buffer, ref bufferSize, sort: false, ipVersion: family,
+                    tableClass: UDP_TABLE_CLASS.UDP_TABLE_OWNER_PID, reserved: 0)) == ErrorInsufficientBuffer)
+            {
+                Marshal.FreeHGlobal(buffer);
+                buffer = Marshal.AllocHGlobal(bufferSize);
+            }
+            if (status != 0)
             {
                 yield break;
             }
@@ -398,15 +411,24 @@ public sealed class NetworkInspectorService
     }
 
     /// <summary>
-    /// Numeric MIB TCP state values; 2 is LISTEN, 5 ESTABLISHED, 8 CLOSE_WAIT, 11 TIME_WAIT.
+    /// Numeric MIB TCP state values, 1 CLOSED through 12 DELETE_TCB. Each keeps its own name, so a
+    /// closing or half-open socket is not counted as established.
     /// </summary>
     private static string TcpStateName(uint state) => state switch
     {
+        1 => "CLOSED",
         2 => "LISTENING",
+        3 => "SYN_SENT",
+        4 => "SYN_RECEIVED",
         5 => "ESTABLISHED",
+        6 => "FIN_WAIT_1",
+        7 => "FIN_WAIT_2",
         8 => "CLOSE_WAIT",
+        9 => "CLOSING",
+        10 => "LAST_ACK",
         11 => "TIME_WAIT",
-        _ => "ESTABLISHED" // SYN_SENT and friends are transient; show them as live connections.
+        12 => "DELETE_TCB",
+        _ => state.ToString(),
     };
 
     [DllImport("iphlpapi.dll", SetLastError = true)]

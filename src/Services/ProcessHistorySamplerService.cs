@@ -251,8 +251,9 @@ public sealed class ProcessHistorySamplerService : IHostedService, IDisposable
         // its values are missing from the sums and peaks.
         foreach (var t in totals.Values) t.CloseTick();
 
-        // Keep the same name-level top-N candidate set as History mode, rank by peak CPU then
-        // peak memory, then return only the top-N from that candidate set.
+        // Keep the same name-level top-N candidate set as History mode and rank it by peak CPU
+        // then peak memory. The whole set is returned, up to twice top-N names, because the
+        // memory attribution needs the top names by memory even when their CPU is low.
         var byCpu = totals.OrderByDescending(t => t.Value.PeakCpu).Take(_topN);
         var byMemory = totals.OrderByDescending(t => t.Value.PeakMemory).Take(_topN);
         var candidates = new Dictionary<string, NameTotals>();

@@ -175,10 +175,9 @@ public sealed class SentinelApiClient
                         msg.ValueKind == JsonValueKind.String &&
                         !string.IsNullOrWhiteSpace(msg.GetString()))
                     {
-                        // A structured error message wins even on a 429 and is reported as not
-                        // throttled. The exception still carries RateLimitedFor, because ErrorFrom
-                        // reads the status code itself.
-                        return (msg.GetString()!, false);
+                        // A structured error message wins even on a 429, which still counts as
+                        // throttled, so the exception carries RateLimitedFor.
+                        return (msg.GetString()!, throttled);
                     }
 
                     // An exhausted limit is a status, not a failure: say how long to wait,

@@ -222,11 +222,13 @@ public sealed class StorageScanService
 
         // EnumerationOptions.IgnoreInaccessible=true makes the enumerator
         // silently skip access-restricted children instead of throwing, so
-        // the operator gets a partial map instead of nothing.
+        // the operator gets a partial map instead of nothing. Hidden and
+        // system entries, skipped by default, hold real bytes and are counted.
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = false,
-            IgnoreInaccessible = true
+            IgnoreInaccessible = true,
+            AttributesToSkip = 0
         };
 
         // The enumerator transform reads attributes and path from the
@@ -282,6 +284,10 @@ public sealed class StorageScanService
         foreach (var dir in dirs)
         {
             context.Token.ThrowIfCancellationRequested();
+            // A symbolic link or junction leads to a folder counted where it really lives, or
+            // back up the tree, so it is not followed.
+            if ((dir.attributes & FileAttributes.ReparsePoint) != 0 && new DirectoryInfo(dir.path).LinkTarget is not null)
+                continue;
             Interlocked.Increment(ref context.Job.ItemsScanned);
 
             // Folders flagged recall-on-open are summarised without
@@ -440,7 +446,7 @@ public sealed class StorageScanService
         // A serial the volume does not hold is a different device, and a
         // missing current serial is treated as one: better no answer than
         // another device's tree.
-        if (!LastStorageScanStore.SameVolume(saved.VolumeSerial, _volumeSerial(full!)))
+        if (!LastStorageScanStore.SameVolume(saved.VolumeSerial, VolumeSerialOf(full!)))
             return null;
 
         var scanId = Guid.NewGuid().ToString("n");

@@ -185,8 +185,8 @@ public static class TelemetrySummaryBuilder
 
     private static string HostOf(string remoteAddress)
     {
-        // LastIndexOf handles IPv6: for "[2001:db8::1]:443" only the port after the final colon is
-        // removed, leaving "[2001:db8::1]".
+        // Every row's remote address ends in its port, unbracketed for IPv6 as the network
+        // inspector writes it, so LastIndexOf finds the port: "2001:db8::1:443" gives "2001:db8::1".
         var colon = remoteAddress.LastIndexOf(':');
         if (colon <= 0)
         {
@@ -194,8 +194,8 @@ public static class TelemetrySummaryBuilder
         }
 
         var port = remoteAddress[(colon + 1)..];
-        // If the text after the last colon isn't all digits, as in a bare IPv6 address like
-        // "fe80::1", the whole address is kept as the host.
+        // If the text after the last colon isn't all digits, such as a "*" port, the whole address
+        // is kept as the host.
         return port.Length > 0 && port.All(char.IsDigit)
             ? remoteAddress[..colon]
             : remoteAddress;

@@ -45,8 +45,10 @@ public sealed class WindowsHardwareInventoryAcquisition : IHardwareInventoryAcqu
         try
         {
             using var searcher = new ManagementObjectSearcher(wql);
-            foreach (var managementObject in searcher.Get())
+            using var results = searcher.Get();
+            foreach (var managementObject in results)
             {
+                using var _ = managementObject;
                 // Property names match ignoring case, and a duplicate name would throw and mark
                 // the whole query failed.
                 var values = managementObject.Properties

@@ -117,6 +117,17 @@ public sealed class EnrollmentServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_throttled_refusal_with_a_message_of_its_own_keeps_the_wait()
+    {
+        var client = new SentinelApiClient(new HttpClient(new Throttling()), "http://cloud.test");
+
+        var refusal = await Assert.ThrowsAsync<SentinelApiClient.ApiException>(() => client.ClaimAccountAsync("bob", "d", "s", default));
+
+        Assert.Equal("Slow down.", refusal.Message);
+        Assert.Equal(TimeSpan.FromSeconds(7), refusal.RateLimitedFor);
+    }
+
+    [Fact]
     public async Task Relay_refuses_an_unknown_route_and_an_unenrolled_device_then_answers_only_when_paid()
     {
         var relay = new AiRelayService(_http, _url, _store.Load);
@@ -189,6 +200,17 @@ public sealed class EnrollmentServiceTests : IAsyncLifetime
             4, [], [], [],
             new PerformanceSampleDto(false, 0, 0, 0, 0, 0, false, 0, [], false, 0, 0, 0, [], [], [], [], now),
             now);
+    }
+
+    /// <summary>Answers every request with a 429 that carries its own error message.</summary>
+    private sealed class Throttling : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.TooManyRequests)
+            {
+                Content = new StringContent("""{"error":{"message":"Slow down."}}"""),
+                Headers = { RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(7)) },
+            });
     }
 
     private sealed class MemorySecretStore : IDeviceSecretStore

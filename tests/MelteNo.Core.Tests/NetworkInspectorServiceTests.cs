@@ -26,4 +26,14 @@ public sealed class NetworkInspectorServiceTests
             rows.Select(r => (r.Scope, (string?)r.RemoteHost, r.RiskLevel)));
         Assert.Equal(["cmd", "Safari", "sshd", "mDNSResponder"], rows.Select(r => r.Process));
     }
+
+    [Fact]
+    public void Lsof_rows_keep_their_own_tcp_state()
+    {
+        var sockets = MacConnectionTable.Parse(
+            "p7\ncSafari\nf9\nPTCP\nn192.168.1.5:50000->93.184.216.34:443\nTST=SYN_SENT\n" +
+            "f10\nPTCP\nn192.168.1.5:50001->93.184.216.34:443\nTST=ESTABLISHED\nf11\nPTCP\nn*:22\nTST=LISTEN\n");
+
+        Assert.Equal(["SYN_SENT", "ESTABLISHED", "LISTENING"], sockets.Select(s => s.Status));
+    }
 }

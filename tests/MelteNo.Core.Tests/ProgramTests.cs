@@ -227,10 +227,13 @@ public sealed class ProgramTests(ProgramFixture program) : IClassFixture<Program
         Assert.NotEqual(0, (await GetAsync("/storage/drives")).GetArrayLength());
         var root = Temp();
         File.WriteAllText(Path.Combine(root, "a.txt"), "hello");
+        // A hidden file counts, and a link back to the folder is not followed.
+        File.WriteAllText(Path.Combine(root, ".hidden"), "abc");
+        Directory.CreateSymbolicLink(Path.Combine(root, "loop"), root);
         var scan = await PostAsync("/storage/scan", new { rootPath = root, maxDepth = 2, topN = 5 });
         var id = scan.GetProperty("scanId").GetString();
         await Until(async () => (await GetAsync($"/storage/scan/{id}")).GetProperty("state").GetString() != "running", "The scan did not finish.");
-        Assert.Equal(5, (await GetAsync($"/storage/scan/{id}")).GetProperty("root").GetProperty("sizeBytes").GetInt64());
+        Assert.Equal(8, (await GetAsync($"/storage/scan/{id}")).GetProperty("root").GetProperty("sizeBytes").GetInt64());
         Assert.Equal(id, (await PostAsync($"/storage/scan/{id}/cancel", new { })).GetProperty("scanId").GetString());
         // Only drive-letter roots ("C:\") are saved, so a folder scan here leaves no saved tree.
         Assert.Equal(0, (await GetAsync("/storage/scans/saved")).GetArrayLength());
