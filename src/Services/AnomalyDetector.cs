@@ -39,17 +39,17 @@ public sealed class AnomalyDetector
     public IReadOnlyList<AnomalyRecord> ResolveStale(DateTimeOffset now)
     {
         var closed = new List<AnomalyRecord>();
-        foreach (var series in _states.Values)
+        foreach (var state in _states.Values)
         {
-            var open = series.Open;
+            var open = state.Open;
             // Resolve time is the last sighting, not now, so the case does not appear to last
             // through the silence.
             if (open is null || now - open.LastSeenAt < _options.StaleAfter) continue;
             closed.Add(open with { Status = AnomalyStatus.Resolved, ResolvedAt = open.LastSeenAt, ResolvedReason = "stopped_monitoring" });
-            series.Open = null;
+            state.Open = null;
             // As in CloseAfterGap, the closed case's relearning does not carry into the next one.
-            series.Under = 0;
-            series.Relearning = null;
+            state.Under = 0;
+            state.Relearning = null;
         }
         return closed;
     }

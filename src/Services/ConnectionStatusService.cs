@@ -86,7 +86,7 @@ public sealed class ConnectionStatusService
         // Up adapters are listed before down ones, and within that Ethernet comes before Wifi by
         // enum order. Only the first six survive, so a machine with many down adapters loses the
         // down ones first.
-        var connected = adapters
+        var listed = adapters
             .Where(adapter => adapter.Kind is AdapterKind.Ethernet or AdapterKind.Wifi)
             .OrderByDescending(adapter => adapter.Up)
             .ThenBy(adapter => adapter.Kind)
@@ -136,7 +136,7 @@ public sealed class ConnectionStatusService
         return new ConnectionStatusDto(
             Available: true,
             Message: null,
-            Adapters: connected,
+            Adapters: listed,
             Wifi: connectedWifi,
             VpnConnected: vpn,
             WifiDisconnects: disconnects,

@@ -552,8 +552,8 @@ public sealed class HardwareInventoryService(
                 0, 0);
             NetworkHealthAssessment adapterHealth = NetworkHealthEvaluator.Evaluate(
                 adapterState, _networkHealthOptions);
-            if (adapterState.ConfigManagerErrorCode is { } readError and not 0)
-                details["deviceManagerErrorCode"] = readError.ToString();
+            if (adapterState.ConfigManagerErrorCode is { } deviceError and not 0)
+                details["deviceManagerErrorCode"] = deviceError.ToString();
             if (!string.IsNullOrWhiteSpace(adapterState.Status))
                 details["deviceStatus"] = adapterState.Status.Trim();
             if (adapterState.NetConnectionStatus is { } connection)
@@ -704,9 +704,9 @@ public sealed class HardwareInventoryService(
 
     private static (string BiosVersion, string Serial) GetBios(HardwareInventoryQueryResult biosQuery)
     {
-        HardwareInventoryRecord? w = biosQuery.Items.FirstOrDefault();
-        string version = w?["SMBIOSBIOSVersion"]?.ToString()?.Trim() ?? "Unknown";
-        string? serial = w?["SerialNumber"]?.ToString()?.Trim();
+        HardwareInventoryRecord? bios = biosQuery.Items.FirstOrDefault();
+        string version = bios?["SMBIOSBIOSVersion"]?.ToString()?.Trim() ?? "Unknown";
+        string? serial = bios?["SerialNumber"]?.ToString()?.Trim();
         // Empty, "0" and placeholder serials containing "To Be Filled" are all shown as "Not
         // available".
         if (string.IsNullOrWhiteSpace(serial) || serial is "0" ||

@@ -88,10 +88,10 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
 
                 // The snapshot counts as available if any single sensor yielded data. Storage
                 // availability is reported separately through StorageProviderAvailable and StorageProviderMessage.
-                var anyLiveLoad = cpu.LoadPercent.HasValue || clockMhz.HasValue || gpu is not null || storage.Disks.Count > 0;
+                var anySensorData = cpu.LoadPercent.HasValue || clockMhz.HasValue || gpu is not null || storage.Disks.Count > 0;
                 return new HardwareSensorsDto(
-                    Available: anyLiveLoad,
-                    Message: anyLiveLoad ? null : "No hardware sensor data is available on this machine.",
+                    Available: anySensorData,
+                    Message: anySensorData ? null : "No hardware sensor data is available on this machine.",
                     CpuClockMhz: clockMhz,
                     CpuLoadPercent: cpu.LoadPercent,
                     Gpu: gpu,
@@ -259,12 +259,12 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
         // Current CPU clock (MHz), read live from the processor-information counter, with the
         // synthesized manufacturer max clock (% of Maximum Frequency) as a fallback when this
         // instance doesn't report a current frequency on silicon that supports it.
-        string[] iperfInstances = ["_Total", "0,_Total", "0,0"];
-        foreach (var iperfInstance in iperfInstances)
+        string[] processorInfoInstances = ["_Total", "0,_Total", "0,0"];
+        foreach (var instance in processorInfoInstances)
         {
             try
             {
-                var counter = new PerformanceCounter("Processor Information", "Processor Frequency", iperfInstance, readOnly: true);
+                var counter = new PerformanceCounter("Processor Information", "Processor Frequency", instance, readOnly: true);
                 counter.NextValue();
                 _cpuClockCounter = counter;
                 break;
@@ -275,11 +275,11 @@ public sealed class HardwareSensorService : IHardwareSensors, IDisposable
             }
         }
 
-        foreach (var iperfInstance in iperfInstances)
+        foreach (var instance in processorInfoInstances)
         {
             try
             {
-                var counter = new PerformanceCounter("Processor Information", "% of Maximum Frequency", iperfInstance, readOnly: true);
+                var counter = new PerformanceCounter("Processor Information", "% of Maximum Frequency", instance, readOnly: true);
                 counter.NextValue();
                 _cpuMaxFreqPercentCounter = counter;
                 break;

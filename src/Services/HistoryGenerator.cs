@@ -149,10 +149,10 @@ public static class HistoryGenerator
 
             // Only a resolved anomaly carries a reason, defaulting to returned_to_normal; an open
             // one always has null.
-            var end2 = a.DurationMinutes is null
+            var resolvedReason = a.DurationMinutes is null
                 ? null
                 : a.ResolvedReason ?? "returned_to_normal";
-            if (end2 is not (null or "returned_to_normal" or "new_normal" or "stopped_monitoring"))
+            if (resolvedReason is not (null or "returned_to_normal" or "new_normal" or "stopped_monitoring"))
                 throw Bad(index, a, $"resolvedReason \"{a.ResolvedReason}\" is not returned_to_normal, new_normal or stopped_monitoring");
 
             var key = a.Key ?? string.Empty;
@@ -192,7 +192,7 @@ public static class HistoryGenerator
                 LastSeenAt: resolvedAt ?? endTime,
                 BaselineTier: tier,
                 Synthetic: true,
-                ResolvedReason: end2));
+                ResolvedReason: resolvedReason));
         }
         return output;
 

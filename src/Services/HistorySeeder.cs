@@ -94,13 +94,13 @@ public static class HistorySeeder
             store.Write(day.ToList());
 
         // The baselines the detector judges by, built from the minutes of the judged series.
-        var hours = new MetricBaselines(timeZone);
+        var baselines = new MetricBaselines(timeZone);
         // Only series with a line rule feed baselines; trend series are stored but not baselined
         // here.
         foreach (var minute in minutes.Where(m => AnomalyRules.For(m.Series.Metric) is not null))
-            hours.Update(minute.Series, minute.MinuteStartUnixSeconds, minute.Aggregate.Mean);
+            baselines.Update(minute.Series, minute.MinuteStartUnixSeconds, minute.Aggregate.Mean);
         // All baselines were built in this run, so taking the dirty set writes every one.
-        store.WriteBaselines(hours.TakeDirty());
+        store.WriteBaselines(baselines.TakeDirty());
         store.WriteAnomalies(anomalies);
         store.WriteMeta(SeededMetaKey, profile.Name);
         // Prune runs against the seed's end, so a profile spanning more days than retention loses
@@ -118,7 +118,7 @@ public static class HistorySeeder
         // The lines as the detector will judge this PC, so the log shows what was just
         // created rather than the author's opinion of it.
         log.WriteLine("Lines for the current hour (a 5-minute average above the line for 10 minutes opens an anomaly):");
-        var detector = new AnomalyDetector(hours, null);
+        var detector = new AnomalyDetector(baselines, null);
         var currentMinute = MetricMinuteAggregator.MinuteStart(end);
         foreach (var series in profile.Series)
         {
@@ -132,7 +132,7 @@ public static class HistorySeeder
             }
             // Read at the end minute picks whichever tier has matured for that hour, so short
             // profiles can leave a series unjudged.
-            if (hours.Read(metric, currentMinute) is not { } baseline)
+            if (baselines.Read(metric, currentMinute) is not { } baseline)
             {
                 log.WriteLine($"  {label}: not judged yet (no tier has matured for this hour)");
                 continue;

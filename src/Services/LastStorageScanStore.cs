@@ -271,8 +271,8 @@ public sealed class LastStorageScanStore
     {
         // Only drive roots such as "C:", "C:\" or "C:/" map to a tree file; anything else,
         // including UNC paths and subfolders, yields null and callers skip the tree.
-        var shape = rootPath.Length;
-        if (shape is < 2 or > 3 || !char.IsAsciiLetter(rootPath[0]) || rootPath[1] != ':' || shape == 3 && rootPath[2] is not ('/' or '\\'))
+        var length = rootPath.Length;
+        if (length is < 2 or > 3 || !char.IsAsciiLetter(rootPath[0]) || rootPath[1] != ':' || length == 3 && rootPath[2] is not ('/' or '\\'))
         {
             return null;
         }

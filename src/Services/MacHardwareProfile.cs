@@ -90,10 +90,10 @@ public sealed class MacHardwareProfile : IHardwareProfile
         var chassis = hardware is null ? "unknown"
             : (Text(hardware, "machine_name") ?? "Mac")!.Contains("Book", StringComparison.Ordinal)
                 ? "laptop" : "desktop";
-        var os2 = Text(hardware, "machine_name") ?? "Mac";
+        var machineName = Text(hardware, "machine_name") ?? "Mac";
         var model = Text(hardware, "machine_model");
         return new DeviceProfileDto(
-            model is null ? os2 : $"{os2} ({model})", chassis, "Apple",
+            model is null ? machineName : $"{machineName} ({model})", chassis, "Apple",
             Text(hardware, "serial_number") ?? "", os,
             Text(hardware, "boot_rom_version") ?? "", now,
             components, score, components.Count(c => c.RequiresReplacement));

@@ -15,7 +15,7 @@ public sealed class MacHardwareSensors : IHardwareSensors
     /// The first sample is taken at construction, so the first read can already produce a value if
     /// ticks advanced since.
     /// </summary>
-    private (ulong Idle, ulong Total)? _last = MacHost.CpuTicks();
+    private (ulong Busy, ulong Total)? _last = MacHost.CpuTicks();
 
     /// <summary>Overall CPU load from the kernel's tick counters, null on the first sample</summary>
     private double? ReadLoad()
@@ -24,8 +24,8 @@ public sealed class MacHardwareSensors : IHardwareSensors
         // could share or skip an interval.
         lock (_gate)
         {
-            (ulong Idle, ulong Total)? current = MacHost.CpuTicks();
-            (ulong Idle, ulong Total)? previous = _last;
+            (ulong Busy, ulong Total)? current = MacHost.CpuTicks();
+            (ulong Busy, ulong Total)? previous = _last;
             _last = current;
             // Equal totals would divide by zero, and a smaller total means the counters went back,
             // so neither yields a reading.
@@ -33,7 +33,7 @@ public sealed class MacHardwareSensors : IHardwareSensors
             {
                 return null;
             }
-            return Math.Round(Math.Clamp((double)(now.Idle - old.Idle) / (now.Total - old.Total) * 100, 0, 100), 1);
+            return Math.Round(Math.Clamp((double)(now.Busy - old.Busy) / (now.Total - old.Total) * 100, 0, 100), 1);
         }
     }
 

@@ -85,7 +85,7 @@ internal static class MacHost
     }
 
     /// <summary>How busy the cores have been, as cumulative busy and total ticks.</summary>
-    public static (ulong Idle, ulong Total)? CpuTicks()
+    public static (ulong Busy, ulong Total)? CpuTicks()
     {
         // The kernel writes CPU_STATE_MAX counters, so the buffer is sized from that count.
         var count = HostCpuLoadInfoCount;

@@ -103,7 +103,7 @@ public sealed class MotherboardHealthService
             ? readResult.Events.Where(entry => entry.TimeCreated is not { } timestamp || timestamp >= countSince).ToList()
             : (_custom?.Read(options.EventLookback) ?? Array.Empty<WindowsEventLogEntry>());
 
-        var meDepFailures = customReport.Where(entry => entry.Id == 4001).ToList();
+        var instabilityEvents = customReport.Where(entry => entry.Id == 4001).ToList();
         var hardResetFailures = customReport.Where(entry => entry.Id == 4002).ToList();
 
         var flags = new List<string>();
@@ -122,7 +122,7 @@ public sealed class MotherboardHealthService
                 $"Local test source recorded {hardResetFailures.Count} motherboard firmware failure{Plural(hardResetFailures.Count)} in the last {FormatDays(options.EventLookback)}.");
         }
 
-        if (meDepFailures.Count > 0)
+        if (instabilityEvents.Count > 0)
         {
             if (status == "healthy")
             {
@@ -130,7 +130,7 @@ public sealed class MotherboardHealthService
             }
 
             flags.Add(
-                $"Local test source recorded {meDepFailures.Count} motherboard instability event{Plural(meDepFailures.Count)} in the last {FormatDays(options.EventLookback)}.");
+                $"Local test source recorded {instabilityEvents.Count} motherboard instability event{Plural(instabilityEvents.Count)} in the last {FormatDays(options.EventLookback)}.");
         }
 
         if (unexpectedShutdownCount >= options.UnexpectedShutdownWarningCount)
@@ -154,7 +154,7 @@ public sealed class MotherboardHealthService
             status,
             flags,
             unexpectedShutdownCount,
-            meDepFailures.Count,
+            instabilityEvents.Count,
             hardResetFailures.Count,
             eventHistoryAvailable,
             eventReadError,

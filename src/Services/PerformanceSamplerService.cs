@@ -298,7 +298,7 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
             lock (_gate)
             {
                 var cpuPressure = _cpuWindow.AddSample(cpuAvailable, cpuUsage);
-                var avgCpu = _cpuWindow.History;
+                var cpuHistory = _cpuWindow.History;
 
                 // The short histories repeat the last cached throughput on every 2s tick, so one
                 // 6s measurement shows up as about three equal points.
@@ -337,7 +337,7 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
                     PacketsOutPerSec: _packetsOutPerSec,
                     CpuAvailable: cpuAvailable,
                     CpuUsagePercent: cpuUsage,
-                    CpuHistory: avgCpu,
+                    CpuHistory: cpuHistory,
                     CpuSustainedHighUsage: cpuPressure.IsSustainedHighUsage,
                     CpuSustainedAveragePercent: cpuPressure.AverageUsagePercent,
                     CpuSustainedSampleCount: cpuPressure.SampleCount,

@@ -164,7 +164,7 @@ public sealed class ProcessInspectorService
 
         var entries = _processList.Read();
         var currentCpu = new Dictionary<ProcessKey, TimeSpan>(entries.Count);
-        var ranked = new List<(SystemProcessEntry, double?)>(entries.Count);
+        var ranked = new List<(SystemProcessEntry Entry, double? CpuPercent)>(entries.Count);
 
         foreach (var entry in entries)
         {
@@ -208,8 +208,8 @@ public sealed class ProcessInspectorService
 
         // A null CPU ranks as 0, so new processes sort among idle ones by working set.
         return ranked
-            .OrderByDescending(p => p.Item2 ?? 0)
-            .ThenByDescending(p => p.Item1.WorkingSetBytes)
+            .OrderByDescending(p => p.CpuPercent ?? 0)
+            .ThenByDescending(p => p.Entry.WorkingSetBytes)
             .ToArray();
     }
 

@@ -54,7 +54,7 @@ public sealed class SystemInfoService
     public BasicSystemInfoDto GetIssueInfo()
     {
         var memory = NativeMemoryStatus.Read();
-        (string os, string cpu) = _fixed.Value;
+        (string os, string cpu) = _osAndCpu.Value;
         return new BasicSystemInfoDto(
             "core",
             Environment.MachineName,
@@ -74,7 +74,7 @@ public sealed class SystemInfoService
     }
 
     // The installed-software parts of an issue report, read once per process.
-    private readonly Lazy<(string Os, string Cpu)> _fixed = new(() =>
+    private readonly Lazy<(string Os, string Cpu)> _osAndCpu = new(() =>
         (WindowsOsInfo.GetCommercialDescription(), GetCpuModel()));
 
     public IReadOnlyList<DriveInfoDto> GetFixedDrivesCached()

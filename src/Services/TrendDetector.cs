@@ -37,7 +37,7 @@ public sealed class TrendDetector
     // Open records survive a restart; re-open them, and close those that went stale meanwhile.
     public IReadOnlyList<AnomalyRecord> Restore(IEnumerable<AnomalyRecord> records, DateTimeOffset now)
     {
-        var suppressions = new List<AnomalyRecord>();
+        var closed = new List<AnomalyRecord>();
         // Learned baselines are rebuilt from resolved records first, so each trail is judged only
         // from the start of its last new normal.
         foreach (var resolved in records.Where(r => r.ResolvedReason == "new_normal" && IsTrendMetric(r.Metric)))
@@ -51,7 +51,7 @@ public sealed class TrendDetector
             // time.
             if (now - record.LastSeenAt >= _options.StaleAfter)
             {
-                suppressions.Add(record with
+                closed.Add(record with
                 {
                     Status = AnomalyStatus.Resolved,
                     ResolvedAt = record.LastSeenAt,
@@ -61,7 +61,7 @@ public sealed class TrendDetector
             }
             _open[(record.Metric, record.Key)] = record;
         }
-        return suppressions;
+        return closed;
     }
 
     public IReadOnlyList<AnomalyRecord> Evaluate(
