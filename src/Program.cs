@@ -96,37 +96,37 @@ var checkInIntervalSeconds = ParseTuningInt(
 // host start.
 var cpuHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--cpu-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_CPU_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    CpuHealthOptions.DefaultEventLookbackDays, CpuHealthOptions.MinimumEventLookbackDays, CpuHealthOptions.MaximumEventLookbackDays,
     "--cpu-health-lookback-days",
     "SENTINEL_CPU_HEALTH_LOOKBACK_DAYS");
 var memoryHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--memory-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_MEMORY_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    MemoryHealthOptions.DefaultErrorLookbackDays, MemoryHealthOptions.MinimumErrorLookbackDays, MemoryHealthOptions.MaximumErrorLookbackDays,
     "--memory-health-lookback-days",
     "SENTINEL_MEMORY_HEALTH_LOOKBACK_DAYS");
 var gpuHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--gpu-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_GPU_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    GpuHealthOptions.DefaultEventLookbackDays, GpuHealthOptions.MinimumEventLookbackDays, GpuHealthOptions.MaximumEventLookbackDays,
     "--gpu-health-lookback-days",
     "SENTINEL_GPU_HEALTH_LOOKBACK_DAYS");
 var gpuHealthTdrWarningCount = ParseTuningInt(
     GetArg(args, "--gpu-health-tdr-warning-count") ?? Environment.GetEnvironmentVariable("SENTINEL_GPU_HEALTH_TDR_WARNING_COUNT"),
-    3, 2, 20,
+    GpuHealthOptions.DefaultTdrWarningCount, GpuHealthOptions.MinimumTdrWarningCount, GpuHealthOptions.MaximumTdrWarningCount,
     "--gpu-health-tdr-warning-count",
     "SENTINEL_GPU_HEALTH_TDR_WARNING_COUNT");
 var motherboardHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--motherboard-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_MOTHERBOARD_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    MotherboardHealthOptions.DefaultEventLookbackDays, MotherboardHealthOptions.MinimumEventLookbackDays, MotherboardHealthOptions.MaximumEventLookbackDays,
     "--motherboard-health-lookback-days",
     "SENTINEL_MOTHERBOARD_HEALTH_LOOKBACK_DAYS");
 var motherboardUnexpectedShutdownWarningCount = ParseTuningInt(
     GetArg(args, "--motherboard-health-unexpected-shutdown-warning-count") ?? Environment.GetEnvironmentVariable("SENTINEL_MOTHERBOARD_HEALTH_UNEXPECTED_SHUTDOWN_WARNING_COUNT"),
-    3, 2, 20,
+    MotherboardHealthOptions.DefaultUnexpectedShutdownWarningCount, MotherboardHealthOptions.MinimumUnexpectedShutdownWarningCount, MotherboardHealthOptions.MaximumUnexpectedShutdownWarningCount,
     "--motherboard-health-unexpected-shutdown-warning-count",
     "SENTINEL_MOTHERBOARD_HEALTH_UNEXPECTED_SHUTDOWN_WARNING_COUNT");
 var storageHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--storage-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_STORAGE_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    StorageHealthOptions.DefaultEventLookbackDays, StorageHealthOptions.MinimumEventLookbackDays, StorageHealthOptions.MaximumEventLookbackDays,
     "--storage-health-lookback-days",
     "SENTINEL_STORAGE_HEALTH_LOOKBACK_DAYS");
 // Critical is capped at 49 and warning starts at 2, but the ranges still overlap, so the ordering
@@ -134,12 +134,12 @@ var storageHealthLookbackDays = ParseTuningInt(
 // critical and one at 50% or less is a warning.
 var storageHealthCriticalRemainingLifePercent = ParseTuningInt(
     GetArg(args, "--storage-health-critical-remaining-life-percent") ?? Environment.GetEnvironmentVariable("SENTINEL_STORAGE_HEALTH_CRITICAL_REMAINING_LIFE_PERCENT"),
-    20, 1, 49,
+    StorageHealthOptions.DefaultCriticalRemainingLifePercent, StorageHealthOptions.MinimumCriticalRemainingLifePercent, StorageHealthOptions.MaximumCriticalRemainingLifePercent,
     "--storage-health-critical-remaining-life-percent",
     "SENTINEL_STORAGE_HEALTH_CRITICAL_REMAINING_LIFE_PERCENT");
 var storageHealthWarningRemainingLifePercent = ParseTuningInt(
     GetArg(args, "--storage-health-warning-remaining-life-percent") ?? Environment.GetEnvironmentVariable("SENTINEL_STORAGE_HEALTH_WARNING_REMAINING_LIFE_PERCENT"),
-    50, 2, 100,
+    StorageHealthOptions.DefaultWarningRemainingLifePercent, StorageHealthOptions.MinimumWarningRemainingLifePercent, StorageHealthOptions.MaximumWarningRemainingLifePercent,
     "--storage-health-warning-remaining-life-percent",
     "SENTINEL_STORAGE_HEALTH_WARNING_REMAINING_LIFE_PERCENT");
 // Equal values are refused too: critical 30 with warning 30 exits with 78, while 20 and 50 pass.
@@ -151,26 +151,26 @@ if (storageHealthWarningRemainingLifePercent <= storageHealthCriticalRemainingLi
 }
 var networkHealthLookbackDays = ParseTuningInt(
     GetArg(args, "--network-health-lookback-days") ?? Environment.GetEnvironmentVariable("SENTINEL_NETWORK_HEALTH_LOOKBACK_DAYS"),
-    7, 1, 30,
+    NetworkHealthOptions.DefaultEventLookbackDays, NetworkHealthOptions.MinimumEventLookbackDays, NetworkHealthOptions.MaximumEventLookbackDays,
     "--network-health-lookback-days",
     "SENTINEL_NETWORK_HEALTH_LOOKBACK_DAYS");
 // Values are basis points of the packet count: 100 is 1% and 500 is 5%. The top of the range,
 // 10000, is 100%.
 var networkHealthWarningPacketErrorRateBasisPoints = ParseTuningInt(
     GetArg(args, "--network-health-warning-packet-error-rate-basis-points") ?? Environment.GetEnvironmentVariable("SENTINEL_NETWORK_HEALTH_WARNING_PACKET_ERROR_RATE_BASIS_POINTS"),
-    100, 1, 10000,
+    NetworkHealthOptions.DefaultWarningPacketErrorRateBasisPoints, NetworkHealthOptions.MinimumPacketErrorRateBasisPoints, NetworkHealthOptions.MaximumPacketErrorRateBasisPoints,
     "--network-health-warning-packet-error-rate-basis-points",
     "SENTINEL_NETWORK_HEALTH_WARNING_PACKET_ERROR_RATE_BASIS_POINTS");
 var networkHealthCriticalPacketErrorRateBasisPoints = ParseTuningInt(
     GetArg(args, "--network-health-critical-packet-error-rate-basis-points") ?? Environment.GetEnvironmentVariable("SENTINEL_NETWORK_HEALTH_CRITICAL_PACKET_ERROR_RATE_BASIS_POINTS"),
-    500, 1, 10000,
+    NetworkHealthOptions.DefaultCriticalPacketErrorRateBasisPoints, NetworkHealthOptions.MinimumPacketErrorRateBasisPoints, NetworkHealthOptions.MaximumPacketErrorRateBasisPoints,
     "--network-health-critical-packet-error-rate-basis-points",
     "SENTINEL_NETWORK_HEALTH_CRITICAL_PACKET_ERROR_RATE_BASIS_POINTS");
 // The error rate is only meaningful once the interface has carried at least this many packets. The
 // default is 100 and the range runs up to one million.
 var networkHealthMinimumPacketsForErrorRate = ParseTuningInt(
     GetArg(args, "--network-health-minimum-packets-for-error-rate") ?? Environment.GetEnvironmentVariable("SENTINEL_NETWORK_HEALTH_MINIMUM_PACKETS_FOR_ERROR_RATE"),
-    100, 1, 1000000,
+    NetworkHealthOptions.DefaultMinimumPacketsForErrorRate, NetworkHealthOptions.MinimumPacketCountForErrorRate, NetworkHealthOptions.MaximumPacketCountForErrorRate,
     "--network-health-minimum-packets-for-error-rate",
     "SENTINEL_NETWORK_HEALTH_MINIMUM_PACKETS_FOR_ERROR_RATE");
 // Critical must be strictly greater than warning. With 100 and 100 the process exits, because an
@@ -183,12 +183,12 @@ if (networkHealthCriticalPacketErrorRateBasisPoints <= networkHealthWarningPacke
 // CPU performance thresholds are overridable; the operational default remains 90% / 15 samples.
 var cpuPerformanceWarningPercent = ParseTuningInt(
     GetArg(args, "--cpu-performance-warning-percent") ?? Environment.GetEnvironmentVariable("SENTINEL_CPU_PERFORMANCE_WARNING_PERCENT"),
-    90, 50, 100,
+    CpuPerformanceOptions.DefaultWarningUsagePercent, CpuPerformanceOptions.MinimumWarningUsagePercent, CpuPerformanceOptions.MaximumWarningUsagePercent,
     "--cpu-performance-warning-percent",
     "SENTINEL_CPU_PERFORMANCE_WARNING_PERCENT");
 var cpuPerformanceWarningSampleCount = ParseTuningInt(
     GetArg(args, "--cpu-performance-warning-samples") ?? Environment.GetEnvironmentVariable("SENTINEL_CPU_PERFORMANCE_WARNING_SAMPLES"),
-    15, 5, 20,
+    CpuPerformanceOptions.DefaultWarningSampleCount, CpuPerformanceOptions.MinimumWarningSampleCount, CpuPerformanceOptions.MaximumWarningSampleCount,
     "--cpu-performance-warning-samples",
     "SENTINEL_CPU_PERFORMANCE_WARNING_SAMPLES");
 // The latency probe pings 1.1.1.1 unless set; a development or test machine points it at one of
@@ -237,7 +237,7 @@ if (!string.Equals(historyPath, MetricHistoryStore.DefaultPath, StringComparison
 builder.Services.AddSingleton<MetricHistoryRecorderService>(sp => new MetricHistoryRecorderService(
     sp.GetRequiredService<MetricMinuteAggregator>(),
     sp.GetRequiredService<MetricHistoryStore>(),
-    // T-085: drive-coverage supplier — the fixed disks, cloud-only volumes excluded.
+    // Drive-coverage supplier — the fixed disks, cloud-only volumes excluded.
     readVolumes: () => sp.GetRequiredService<SystemInfoService>().GetFixedDrivesCached()
         .Where(d => d.CloudProvider is null)
         .Select(d => (SystemInfoService.VolumeKey(d.Name), d.AvailableBytes / 1.0e9))
@@ -300,12 +300,12 @@ builder.Services.AddSingleton(LastStorageScanStore.BesideHistory(historyPath));
 
 // Raises the JSON serializer nesting limit above the default of 64. This lets deeply nested
 // responses, such as storage scan trees, serialize instead of throwing.
-builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.MaxDepth = 512);
+builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.MaxDepth = LastStorageScanStore.TreeJsonMaxDepth);
 
 builder.Services.AddSingleton(sp => new ReportSummaryService(
     sp.GetRequiredService<MetricHistoryStore>(),
     lastScans: sp.GetRequiredService<LastStorageScanStore>()));
-// T-029: deduped alert records, fed by the issue transition handler and the anomaly handler
+// Deduped alert records, fed by the issue transition handler and the anomaly handler
 // wired after the app builds.
 builder.Services.AddSingleton<NotificationCenter>(_ => new NotificationCenter());
 builder.Services.AddSingleton(sp => new StorageScanService(
@@ -314,7 +314,7 @@ builder.Services.AddSingleton(sp => new StorageScanService(
 builder.Services.AddSingleton<DictationService>();
 builder.Services.AddSingleton<IOptimizationProcessRunner, WindowsOptimizationProcessRunner>();
 builder.Services.AddSingleton<OptimizationService>();
-// T-070: cached maintenance signals (System page).
+// Cached maintenance signals (System page).
 builder.Services.AddSingleton(sp => new MaintenanceSignalsService(
     sp.GetRequiredService<IOptimizationFileSystem>(),
     sp.GetRequiredService<IPowerStatusReader>(),
@@ -355,7 +355,7 @@ builder.Services.AddHostedService<CheckInHostedService>();
 
 var app = builder.Build();
 
-// T-029 wiring: issue transitions and anomaly changes feed NotificationCenter, served out of
+// Issue transitions and anomaly changes feed NotificationCenter, served out of
 // GET /api/notifications/pending. Subscribed after Build because that is when the service
 // provider exists.
 var center = app.Services.GetRequiredService<NotificationCenter>();
@@ -403,11 +403,7 @@ var group = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
 });
 
 group.MapGet("/system/info", (SystemInfoService systemInfo) => Json(systemInfo.GetBasicInfo()));
-group.MapGet("/system/snapshot", async (SystemSnapshotService snapshot, CancellationToken ct) =>
-{
-    var dto = await snapshot.GetAsync(ct);
-    return Json(dto);
-});
+group.MapGet("/system/snapshot", async (SystemSnapshotService snapshot, CancellationToken ct) => Json(await snapshot.GetAsync(ct)));
 group.MapGet("/system/processes", async (ProcessInspectorService processes, CancellationToken ct) =>
 {
     var (processCount, visible) = await processes.GetAllProcessesAsync(ct);
@@ -430,7 +426,7 @@ group.MapGet("/issues", async (IssueMonitorService issues, string? cached, Cance
         windowsSecurityPage = a.Issue.WindowsSecurityPage, @params = a.Issue.Params, since = a.Since
     })));
 
-// T-029: pending notification records.
+// Pending notification records.
 group.MapGet("/notifications/pending", (NotificationCenter center) => Json(center.GetPending()));
 // Acknowledge the ids fetched.
 group.MapPost("/notifications/ack", (NotificationAckRequest request, NotificationCenter center) =>
@@ -454,11 +450,7 @@ group.MapGet("/apps/installed", (InstalledAppsService apps) => Json(apps.Get()))
 group.MapGet("/power/battery", (BatteryHealthService battery) => Json(battery.Get()));
 group.MapGet("/windows-update/status", (WindowsUpdateStatusService updates) => Json(updates.Get()));
 group.MapGet("/security/detections", async (ThreatDetectionService detections, CancellationToken ct) => Json(await detections.GetAsync(ct)));
-group.MapGet("/system/network", async (NetworkInspectorService network, CancellationToken ct) =>
-{
-    var connections = await network.GetConnectionsAsync(ct);
-    return Json(connections);
-});
+group.MapGet("/system/network", async (NetworkInspectorService network, CancellationToken ct) => Json(await network.GetConnectionsAsync(ct)));
 // Hardware pages: device sensors, CPU sensors, the machine inventory, and the connection status.
 group.MapGet("/hardware/sensors", (IHardwareSensors sensors) => Json(sensors.GetSensors()));
 group.MapGet("/hardware/cpu", (IHardwareSensors sensors) => Json(sensors.GetCpuSensors()));
@@ -517,21 +509,9 @@ group.MapGet("/actions/catalog", () => Json(OptimizationService.Available));
 group.MapGet("/actions/disabled-startup-items", (OptimizationService optimizer) => Json(optimizer.GetDisabledStartupItems()));
 group.MapGet("/actions/disableable-startup-items", (OptimizationService optimizer) => Json(optimizer.GetDisableableStartupItems()));
 group.MapGet("/system/maintenance-signals", (MaintenanceSignalsService signals, bool? fresh) => Json(signals.Get(fresh ?? false)));
-group.MapGet("/actions/power-plans", async (OptimizationService optimizer, CancellationToken ct) =>
-{
-    var plans = await optimizer.GetPowerPlansAsync(ct);
-    return Json(plans);
-});
-group.MapGet("/actions/winget-applications", async (OptimizationService optimizer, CancellationToken ct) =>
-{
-    var discovery = await optimizer.GetWingetApplicationsAsync(ct);
-    return Json(discovery);
-});
-group.MapGet("/actions/browser-cache/running-browsers", async (OptimizationService optimizer, CancellationToken ct) =>
-{
-    var browsers = await optimizer.GetRunningBrowsersAsync(ct);
-    return Json(browsers);
-});
+group.MapGet("/actions/power-plans", async (OptimizationService optimizer, CancellationToken ct) => Json(await optimizer.GetPowerPlansAsync(ct)));
+group.MapGet("/actions/winget-applications", async (OptimizationService optimizer, CancellationToken ct) => Json(await optimizer.GetWingetApplicationsAsync(ct)));
+group.MapGet("/actions/browser-cache/running-browsers", async (OptimizationService optimizer, CancellationToken ct) => Json(await optimizer.GetRunningBrowsersAsync(ct)));
 group.MapPost("/actions/browser-cache/stop-browser", async (StopBrowserForCacheRequest request, OptimizationService optimizer, CancellationToken ct) =>
 {
     var result = await optimizer.StopBrowserForCacheAsync(request.BrowserId, ct);
@@ -563,9 +543,9 @@ group.MapPost("/device/feedback", async (SubmitFeedbackRequest request, Enrollme
     var result = await enrollment.SubmitFeedbackAsync(request.Category, request.Message, request.ContactEmail, request.Rating, request.MayContact, ct);
     // A failed feedback submission returns 400 with the error and any rate-limit wait in seconds,
     // so the console can show when to retry.
-    return result.Ok ? Json(new { ok = true }) : Json(new { ok = false, error = result.Error, rateLimitedSeconds = result.RateLimitedSeconds }, statusCode: 400);
+    return result.Ok ? Json(new { ok = true }) : Json(new { ok = false, error = result.Error, rateLimitedSeconds = result.RateLimitedSeconds }, statusCode: StatusCodes.Status400BadRequest);
 });
-// First-party AI proxy (T-062): the request body passes through to the relay and the
+// First-party AI proxy: the request body passes through to the relay and the
 // server's bytes come back as JSON with the relayed status.
 group.MapPost("/device/ai/{route}", async (string route, HttpRequest http, AiRelayService relay, CancellationToken ct) =>
 {

@@ -41,7 +41,7 @@ public sealed record ConnectionStatusDto(
         Wifi: null,
         VpnConnected: false,
         WifiDisconnects: null,
-        WifiDisconnectLookbackDays: 7,
+        WifiDisconnectLookbackDays: ConnectionStatusService.DisconnectLookbackDays,
         LastWifiDisconnectAt: null,
         CheckedAt: now);
 }

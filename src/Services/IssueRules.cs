@@ -3,7 +3,7 @@ using MelteNo.Core.Models;
 namespace MelteNo.Core.Services;
 
 /// <summary>
-/// The already-collected inputs rule R2 may consult. Deliberately collected-data-only — never a
+/// The already-collected inputs the issue rules may consult. Deliberately collected-data-only — never a
 /// live WMI/QuerySecurityPolicy call — so the whole bundle stays pure and deterministic.
 /// <see cref="Detections"/> is null BEFORE the threat-detection load settles instead of a
 /// fabricated full report; <see cref="TempBytes"/> is null when not yet measured.
@@ -19,7 +19,7 @@ public sealed record IssueInputs(
     SecurityPostureDto? Posture = null);
 
 /// <summary>
-/// Rule R2: the raw-metric rules, evaluated server-side from already-available data.
+/// The raw-metric rules, evaluated server-side from already-available data.
 /// Pure and stateless — idempotent by construction.
 /// </summary>
 public static class IssueRules
@@ -85,7 +85,7 @@ public static class IssueRules
             }
         }
         // The threshold is 2 GiB in bytes. An unmeasured (null) size never raises the issue.
-        if (inputs.TempBytes is { } tempBytes && tempBytes > 2L * 1024L * 1024L * 1024L)
+        if (inputs.TempBytes is { } tempBytes && tempBytes > 2 * GiB)
         {
             issues.Add(new DetectedIssue("temp-large", "tempLarge", "storage", "warning",
                 AutoFixable: true,

@@ -70,7 +70,7 @@ internal static class MacHost
         }
 
         // If the page size cannot be read, 4096 bytes is assumed.
-        var pageSize = (ulong)(SysctlUInt64("hw.pagesize") ?? 4096);
+        var pageSize = SysctlUInt64("hw.pagesize") ?? 4096;
         // The page counters are unsigned 32-bit. Casting through uint stops a count above 2^31
         // from sign-extending into a huge ulong.
         ulong free = (uint)info[0];

@@ -136,8 +136,8 @@ public sealed class MetricBaselines
     {
         BaselineTier.AllHours => 0,
         BaselineTier.HourOfDay => local.Hour,
-        BaselineTier.DayTypeHour => (IsWeekend(local) ? 24 : 0) + local.Hour,
-        BaselineTier.HourOfWeek => (int)local.DayOfWeek * 24 + local.Hour,
+        BaselineTier.DayTypeHour => (IsWeekend(local) ? TimeSpan.HoursPerDay : 0) + local.Hour,
+        BaselineTier.HourOfWeek => (int)local.DayOfWeek * TimeSpan.HoursPerDay + local.Hour,
         _ => throw new ArgumentOutOfRangeException(nameof(tier))
     };
 
@@ -146,5 +146,5 @@ public sealed class MetricBaselines
 
     private static double MinimumWeight(BaselineTier tier) =>
         (tier == BaselineTier.AllHours ? 1 : tier == BaselineTier.HourOfDay ? 24
-        : tier == BaselineTier.DayTypeHour ? 48 : 168) / (MemoryDays * 1440d);
+        : tier == BaselineTier.DayTypeHour ? 48 : 168) / (MemoryDays * TimeSpan.MinutesPerDay);
 }

@@ -140,14 +140,14 @@ public sealed class MetricMinuteAggregator : IMetricSampleSink
     }
 
     /// <summary>The minute containing an instant, as epoch seconds, floored.</summary>
-    public static long MinuteStart(DateTimeOffset at) => Floor(at.ToUnixTimeSeconds(), 60);
+    public static long MinuteStart(DateTimeOffset at) => Floor(at.ToUnixTimeSeconds(), TimeSpan.SecondsPerMinute);
 
     /// <summary>
     /// The hour containing an epoch-second instant, floored.
     /// </summary>
     /// <param name="unixSeconds">Any instant, as epoch seconds.</param>
     /// <returns>The top of its hour, as epoch seconds.</returns>
-    public static long HourStart(long unixSeconds) => Floor(unixSeconds, 3600);
+    public static long HourStart(long unixSeconds) => Floor(unixSeconds, TimeSpan.SecondsPerHour);
 
     /// <summary>
     /// Subtracts the remainder, so 125 floors to 120 and 3599 to 0. For an instant before the epoch

@@ -133,7 +133,7 @@ public sealed partial class PerformanceSamplerService : IHostedService, IDisposa
         if (seconds is > 0 && points.Length > 0)
         {
             var latestTimestamp = points[^1].TimestampMs;
-            var cutoff = latestTimestamp - (seconds.Value * 1000L);
+            var cutoff = latestTimestamp - (seconds.Value * TimeSpan.MillisecondsPerSecond);
             // Points are enqueued in time order, so skipping the leading points older than the
             // cutoff is enough. With a newest point at 100000 and seconds = 60, points before
             // 40000 are dropped.

@@ -81,7 +81,7 @@ public sealed class ReportSummaryService
             var memory = _store.ReadHourAggregates("memory.used", from);
             var download = _store.ReadHourAggregates("net.download", from);
             var upload = _store.ReadHourAggregates("net.upload", from);
-            var summary = new ReportSummaryDto(
+            return new ReportSummaryDto(
                 Period: period,
                 From: from,
                 Until: now,
@@ -102,7 +102,6 @@ public sealed class ReportSummaryService
                 Issues: _store.ReadIssueOccurrences(from).Select(o => new ReportIssueDto(
                     o.IssueId, o.Kind, o.Category, o.Severity, o.Params, o.StartedAt, o.EndedAt)).ToArray(),
                 LastScans: []);
-            return summary;
         }
         catch (Microsoft.Data.Sqlite.SqliteException ex)
         {

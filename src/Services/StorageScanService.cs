@@ -425,7 +425,7 @@ public sealed class StorageScanService
 
     public IReadOnlyList<StorageSavedScanDto> ListSaved()
     {
-        try { return _lastScans?.ListTrees(_volumeSerial) ?? (IReadOnlyList<StorageSavedScanDto>)Array.Empty<StorageSavedScanDto>(); }
+        try { return _lastScans?.ListTrees(_volumeSerial) ?? Array.Empty<StorageSavedScanDto>(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // An unreadable listing looks like an empty one, not an error.

@@ -235,7 +235,7 @@ public sealed class TrendDetector
         {
             // Only neighbours exactly one hour apart give a change; a gap skips that pair instead
             // of spreading one change over several hours.
-            if (ordered[i].Ts - ordered[i - 1].Ts == 3600)
+            if (ordered[i].Ts - ordered[i - 1].Ts == TimeSpan.SecondsPerHour)
             {
                 // The sign makes a rise positive for temp size and a fall positive for free space,
                 // so one rule fits both.
@@ -253,7 +253,7 @@ public sealed class TrendDetector
         // Silent unless the newest change is at most two hours old and the recent changes form one
         // unbroken run of RecentHours contiguous hours.
         if (now.ToUnixTimeSeconds() - recent[^1].Hour > 7200
-            || recent[^1].Hour - recent[0].Hour != (_options.RecentHours - 1) * 3600)
+            || recent[^1].Hour - recent[0].Hour != (_options.RecentHours - 1) * TimeSpan.SecondsPerHour)
         {
             return null;
         }
@@ -281,7 +281,7 @@ public sealed class TrendDetector
             Expected: mean,
             Actual: currentMean,
             Floor: floor,
-            StartedAt: DateTimeOffset.FromUnixTimeSeconds(recent[0].Hour - 3600),
+            StartedAt: DateTimeOffset.FromUnixTimeSeconds(recent[0].Hour - TimeSpan.SecondsPerHour),
             Severity: strength >= _options.SevereDeviations ? AnomalySeverity.High : AnomalySeverity.Medium);
     }
 
